@@ -1,11 +1,13 @@
-// Stand-in for Unity's audio (UnityEngine.AudioSource/AudioClip, UnityEngine.Audio mixers) and the web request
-// that loads an audio file (UnityEngine.Networking). Nothing is heard; clips and sources hold their values.
+// Stand-in for Unity's audio (UnityEngine.AudioSource/AudioClip, UnityEngine.Audio mixers) and the web request that
+// loads an audio file (UnityEngine.Networking). OGG files are decoded by NVorbis into a clip of their real length;
+// nothing is heard, but a playing source advances in unscaled time and stops at its clip's end.
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20, MPEG = 13 }
+    public enum AudioType { OGGVORBIS = 14 }
 
     public sealed class AudioClip : Object
     {
@@ -17,31 +19,36 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
+        double position;   // seconds into the clip
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-        public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public int priority { get; set; } = 128;
-        public bool ignoreListenerPause { get; set; }
         public bool bypassEffects { get; set; }
         public bool bypassListenerEffects { get; set; }
         public bool bypassReverbZones { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public bool isPlaying { get; private set; }
-        public int timeSamples { get; set; }
-        public float time
+        public float time { get => (float)position; set => position = value; }
+        public int timeSamples
         {
-            get => clip != null && clip.frequency > 0 ? (float)timeSamples / clip.frequency : 0f;
-            set => timeSamples = clip != null ? (int)(value * clip.frequency) : 0;
+            get => clip != null ? (int)(position * clip.frequency) : 0;
+            set => position = clip != null && clip.frequency > 0 ? (double)value / clip.frequency : 0;
         }
-        public void Play() { isPlaying = clip != null; timeSamples = 0; }
+        public void Play() { position = 0; isPlaying = clip != null; }
         public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null;
-        public void Stop() { isPlaying = false; timeSamples = 0; }
+        public void UnPause() => isPlaying = clip != null && position < clip.length;
+        public void Stop() { isPlaying = false; position = 0; }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
+
+        internal void Advance(float dt)
+        {
+            if (!isPlaying || clip == null) return;
+            position += dt;
+            if (position >= clip.length) { position = 0; isPlaying = false; }
+        }
     }
 }
 
@@ -74,7 +81,7 @@ namespace UnityEngine.Networking
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.clip;
     }
 
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         public bool isDone { get; internal set; }
     }
@@ -85,14 +92,31 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         public string url { get; }
-        public DownloadHandler downloadHandler { get; internal set; }
-        public Result result { get; internal set; }
-        public string error { get; internal set; }
+        public DownloadHandler downloadHandler { get; }
+        public Result result { get; private set; }
+        public string error { get; private set; }
         internal UnityWebRequest(string url, DownloadHandler handler) { this.url = url; downloadHandler = handler; }
+
+        // Reads a file:// URL; an audio handler gets the decoded clip.
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            result = Result.DataProcessingError;
-            error = "Audio decoding is not available";
+            string path = Uri.UnescapeDataString(url.Substring("file:".Length)).TrimStart('/');
+            if (!(path.Length > 1 && path[1] == ':')) path = "/" + path;
+            try
+            {
+                if (!File.Exists(path)) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
+                else
+                {
+                    using (var vorbis = new NVorbis.VorbisReader(path))
+                        ((DownloadHandlerAudioClip)downloadHandler).clip = new AudioClip
+                        {
+                            name = Path.GetFileNameWithoutExtension(path), frequency = vorbis.SampleRate,
+                            channels = vorbis.Channels, samples = (int)vorbis.TotalSamples,
+                        };
+                    result = Result.Success;
+                }
+            }
+            catch (Exception e) { result = Result.DataProcessingError; error = "Error: Cannot create FMOD::Sound instance for clip \"" + url + "\" (" + e.Message + ")"; }
             return new UnityWebRequestAsyncOperation { isDone = true };
         }
         public void Dispose() { }
@@ -100,7 +124,6 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestMultimedia
     {
-        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
-            => new UnityWebRequest(uri, new DownloadHandlerAudioClip());
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, new DownloadHandlerAudioClip());
     }
 }

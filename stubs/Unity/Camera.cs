@@ -5,9 +5,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public static Camera main => System.Linq.Enumerable.FirstOrDefault(FindObjectsOfType<Camera>());
 
         // x, y in pixels from the bottom left; z the distance in front of the camera.
         public Vector3 WorldToScreenPoint(Vector3 p)

@@ -44,11 +44,10 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; renderQueue = source.renderQueue; }
+        public Material(Material source) { shader = source.shader; color = source.color; mainTexture = source.mainTexture; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
-        public int renderQueue { get; set; }
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetColor(string n, Color c) => values[n] = c;
         public void SetFloat(string n, float f) => values[n] = f;
@@ -56,8 +55,6 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => values[n] = t;
         public bool HasProperty(string n) => values.ContainsKey(n);
         public void SetTextureScale(string n, Vector2 scale) => values[n + "_ST"] = scale;
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public sealed class MaterialPropertyBlock
@@ -131,7 +128,6 @@ namespace UnityEngine
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => vertices.Length;
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = new Bounds(); return; }
@@ -140,7 +136,17 @@ namespace UnityEngine
             bounds = b;
         }
         public void MarkDynamic() { }
-        public void RecalculateNormals() { normals = new Vector3[vertices.Length]; }
+
+        // A box of this size around the origin, as primitives and placeholder models use.
+        internal static Mesh Box(Vector3 size)
+        {
+            var v = new Vector3[8];
+            for (int i = 0; i < 8; i++)
+                v[i] = Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f));
+            var m = new Mesh { vertices = v, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
+            m.RecalculateBounds();
+            return m;
+        }
     }
 
     public class RuntimeAnimatorController : Object
@@ -151,20 +157,15 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; set; }
-        public float frameRate { get; set; } = 30f;
         // Placeholder clips carry no curves: sampling leaves the bones as they are.
         public void SampleAnimation(GameObject go, float time) { }
     }
-
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
     public sealed class Animator : Behaviour
     {
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public bool keepAnimatorStateOnDisable { get; set; }
-        public bool applyRootMotion { get; set; }
         public float speed { get; set; } = 1f;
-        public AnimatorCullingMode cullingMode { get; set; }
     }
 
     public enum LightType { Spot, Directional, Point }
@@ -223,13 +224,26 @@ namespace UnityEngine
         public static Texture2D blackTexture { get; } = Solid(Color.black);
         static Texture2D Solid(Color c) { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
         public void Compress(bool highQuality) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public bool LoadImage(byte[] data) => LoadImage(data, false);
-        public bool LoadImage(byte[] data, bool markNonReadable) => false;
+        // Decodes a PNG (or another format StbImageSharp reads); false on bad data.
+        public bool LoadImage(byte[] data, bool markNonReadable)
+        {
+            StbImageSharp.ImageResult img;
+            try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            width = img.Width; height = img.Height;
+            pixels = new Color[width * height];
+            // Unity's rows run bottom to top.
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    int i = ((height - 1 - y) * width + x) * 4;
+                    pixels[y * width + x] = new Color(img.Data[i] / 255f, img.Data[i + 1] / 255f, img.Data[i + 2] / 255f, img.Data[i + 3] / 255f);
+                }
+            return true;
+        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer { }
@@ -240,8 +254,7 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
+        public Font(string name) { this.name = name; Resources.assets.Add(this); }
     }
 }
 

@@ -36,9 +36,35 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
-        public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        internal static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
+        public static bool GetKey(KeyCode key) => held.Contains(key) || GetKeyDown(key);
+        public static bool GetKeyDown(KeyCode key) => downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
+
+        // The Input System key for a KeyCode, by name as Unity names them.
+        internal static Key ToKey(KeyCode code)
+        {
+            string n = code.ToString();
+            if (code >= KeyCode.Alpha0 && code <= KeyCode.Alpha9) n = "Digit" + (code - KeyCode.Alpha0);
+            else n = n.Replace("Keypad", "Numpad").Replace("Control", "Ctrl").Replace("Command", "Meta")
+                .Replace("Return", "Enter").Replace("BackQuote", "Backquote").Replace("Numlock", "NumLock");
+            return Enum.TryParse(n, true, out Key k) ? k : Key.None;
+        }
+
+        internal static ButtonControl Control(KeyCode code)
+        {
+            Mouse m = Mouse.current;
+            switch (code)
+            {
+                case KeyCode.Mouse0: return m.leftButton;
+                case KeyCode.Mouse1: return m.rightButton;
+                case KeyCode.Mouse2: return m.middleButton;
+                case KeyCode.Mouse3: return m.backButton;
+                case KeyCode.Mouse4: return m.forwardButton;
+            }
+            Key key = ToKey(code);
+            return key == Key.None ? null : Keyboard.current[key];
+        }
     }
 }
 
@@ -64,7 +90,7 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard
     {
-        public static Keyboard current { get; internal set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
         readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
         public KeyControl this[Key key]
         {
@@ -99,7 +125,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse
     {
-        public static Mouse current { get; internal set; } = new Mouse();
+        public static Mouse current { get; } = new Mouse();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
         public ButtonControl middleButton { get; } = new ButtonControl();
@@ -136,7 +162,7 @@ namespace UnityEngine.InputSystem.Controls
         internal bool pressed;
         internal int pressedFrame = -1;
         public virtual bool isPressed => pressed;
-        public virtual bool wasPressedThisFrame => pressed && pressedFrame == Time.frameCount;
+        public virtual bool wasPressedThisFrame => pressedFrame == Time.frameCount;
     }
 
     public class KeyControl : ButtonControl { }

@@ -1,15 +1,16 @@
-// Stand-in for Unity's object model (UnityEngine): Object, GameObject, Component, Transform, Behaviour,
-// MonoBehaviour and scenes. Objects hold their state; the hierarchy and its transforms are real.
+// Stand-in for Unity's object model (UnityEngine): Object (equal to null once destroyed), GameObject, Component,
+// Transform, Behaviour, MonoBehaviour with its messages and coroutines, Instantiate and scenes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -29,35 +30,39 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
 
-        public static void Destroy(Object o) => Destroy(o, 0f);
-        public static void Destroy(Object o, float t) { if (!ReferenceEquals(o, null)) o.Kill(); }
-        public static void DestroyImmediate(Object o) { if (!ReferenceEquals(o, null)) o.Kill(); }
+        // Destroy takes effect at the end of the frame, DestroyImmediate at once.
+        public static void Destroy(Object o) { if (!ReferenceEquals(o, null) && !o.destroyed) Loop.pendingDestroy.Add(o); }
+        public static void DestroyImmediate(Object o) { if (!ReferenceEquals(o, null) && !o.destroyed) o.Kill(); }
         internal virtual void Kill() { destroyed = true; }
+        public static void DontDestroyOnLoad(Object o) => ((o as Component)?.gameObject ?? o as GameObject).transform.root.gameObject.scene = Scene.DontDestroy;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)original.Clone(null);
+        public static T Instantiate<T>(T original) where T : Object => Place(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            var c = (T)original.Clone(null);
-            Transform t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            t?.SetParent(parent, worldPositionStays);
-            return c;
-        }
+            => Place(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+            => Place(original, null, false, t => { t.position = position; t.rotation = rotation; });
+
+        // Clones the whole hierarchy, then points every reference into the original at its clone.
+        static T Place<T>(T original, Transform parent, bool worldPositionStays, Action<Transform> pose) where T : Object
         {
-            var c = (T)original.Clone(null);
-            Transform t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return c;
+            GameObject source = original as GameObject ?? (original as Component).gameObject;
+            var map = new Dictionary<Object, Object>();
+            GameObject copy = source.CloneTree(map);
+            copy.name += "(Clone)";
+            foreach (var pair in map) (pair.Value as Component)?.Remap(map);
+            if (parent != null) copy.transform.SetParent(parent, worldPositionStays);
+            else { copy.transform.position = source.transform.position; copy.transform.rotation = source.transform.rotation; }
+            pose?.Invoke(copy.transform);
+            foreach (var b in copy.GetComponentsInChildren<MonoBehaviour>(true)) b.WakeIfActive();
+            return (T)map[original];
         }
-        internal virtual Object Clone(Dictionary<Object, Object> map) => (Object)MemberwiseClone();
 
         public static T[] FindObjectsOfType<T>() where T : Object
             => GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>()
                 .Where(c => !(c is Behaviour b) || b.enabled).ToArray();
-        public static void DontDestroyOnLoad(Object o) { }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
 
     public sealed class GameObject : Object
     {
@@ -65,31 +70,32 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name) { this.name = name; all.Add(this); Add(typeof(Transform)); scene = SceneManager.active; }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
+        public GameObject(string name)
+        {
+            this.name = name; all.Add(this); scene = SceneManager.active;
+            components.Add(new Transform { gameObject = this });
+        }
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Scene scene { get; internal set; }
-        public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) { activeSelfValue = value; }
-        public bool CompareTag(string t) => tag == t;
-
-        Component Add(Type t)
+        public void SetActive(bool value)
         {
-            var c = (Component)Activator.CreateInstance(t, true);
+            activeSelfValue = value;
+            if (value) foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) b.WakeIfActive();
+        }
+
+        public T AddComponent<T>() where T : Component
+        {
+            var c = (T)Activator.CreateInstance(typeof(T), true);
             c.gameObject = this;
             components.Add(c);
+            (c as MonoBehaviour)?.WakeIfActive();
             return c;
         }
-        public Component AddComponent(Type t) => Add(t);
-        public T AddComponent<T>() where T : Component => (T)Add(typeof(T));
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
@@ -98,7 +104,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Box(Vector3.one);
             go.AddComponent<MeshRenderer>();
             if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
             else if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>();
@@ -110,31 +116,31 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (Transform child in transform.children.ToArray()) child.gameObject.Kill();
-            foreach (var c in components.ToArray()) c.Kill();
+            foreach (var c in components.Skip(1).ToArray()) c.Kill();
+            transform.SetParent(null, false);
+            transform.destroyed = true;
             base.Kill();
-            transform.SetParent(null, true);
             all.Remove(this);
         }
 
-        internal override Object Clone(Dictionary<Object, Object> map)
+        internal GameObject CloneTree(Dictionary<Object, Object> map)
         {
-            var go = new GameObject(name + "(Clone)");
-            go.layer = layer; go.tag = tag; go.activeSelfValue = activeSelfValue; go.hideFlags = hideFlags;
+            var go = new GameObject(name);
+            map[this] = go;
+            map[transform] = go.transform;
+            go.layer = layer; go.activeSelfValue = activeSelfValue; go.hideFlags = hideFlags;
             go.transform.localPosition = transform.localPosition;
             go.transform.localRotation = transform.localRotation;
             go.transform.localScale = transform.localScale;
-            foreach (var c in components.Skip(1))
+            foreach (var c in components.Skip(1).Where(c => !c.destroyed))
             {
-                var copy = (Component)c.Clone(map);
+                var copy = c.Copy();
                 copy.gameObject = go;
                 go.components.Add(copy);
+                map[c] = copy;
             }
             foreach (Transform child in transform.children)
-            {
-                var cc = (GameObject)child.gameObject.Clone(map);
-                cc.name = child.gameObject.name;
-                cc.transform.SetParent(go.transform, false);
-            }
+                child.gameObject.CloneTree(map).transform.SetParent(go.transform, false);
             return go;
         }
     }
@@ -144,44 +150,114 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public new string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        internal override void Kill() { base.Kill(); }
+
+        internal override void Kill()
+        {
+            if (destroyed) return;
+            base.Kill();
+            gameObject.components.Remove(this);
+        }
+
+        internal virtual Component Copy() => (Component)MemberwiseClone();
+
+        // Fields (and array elements) that refer to an object of the cloned hierarchy now refer to its clone.
+        internal void Remap(Dictionary<Object, Object> map)
+        {
+            for (Type t = GetType(); t != typeof(Component); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object v = f.GetValue(this);
+                    if (v is Object o && map.TryGetValue(o, out Object clone)) f.SetValue(this, clone);
+                    else if (v is Object[] arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
+                    {
+                        var copy = (Object[])arr.Clone();
+                        for (int i = 0; i < copy.Length; i++)
+                            if (!ReferenceEquals(copy[i], null) && map.TryGetValue(copy[i], out Object c)) copy[i] = c;
+                        f.SetValue(this, copy);
+                    }
+                }
+        }
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine) => new Coroutine(routine);
-        public void StopAllCoroutines() { }
-        public void Invoke(string method, float time) { }
-        public static void print(object message) => Console.WriteLine(message);
+        internal bool awoken, started;
+        internal readonly List<Coroutine> routines = new List<Coroutine>();
+
+        internal void WakeIfActive()
+        {
+            if (awoken || destroyed || !gameObject.activeInHierarchy) return;
+            awoken = true;
+            Loop.behaviours.Add(this);
+            Loop.Send(this, "Awake");
+        }
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var c = new Coroutine(routine);
+            routines.Add(c);
+            c.Advance();
+            return c;
+        }
+
+        public void StopAllCoroutines() => routines.Clear();
+
+        internal override void Kill()
+        {
+            if (destroyed) return;
+            if (awoken) Loop.Send(this, "OnDestroy");
+            routines.Clear();
+            Loop.behaviours.Remove(this);
+            base.Kill();
+        }
+
+        internal override Component Copy()
+        {
+            var c = (MonoBehaviour)base.Copy();
+            c.awoken = c.started = false;
+            typeof(MonoBehaviour).GetField(nameof(routines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, new List<Coroutine>());
+            return c;
+        }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    // A running coroutine: a stack of iterators (a yielded IEnumerator runs nested) and what it waits for.
+    public sealed class Coroutine
     {
-        internal readonly IEnumerator Routine;
-        internal Coroutine(IEnumerator routine) { Routine = routine; }
+        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        float resumeAt;
+        Networking.AsyncOperation waitFor;
+        internal bool Done => stack.Count == 0;
+        internal Coroutine(IEnumerator routine) { stack.Push(routine); }
+
+        internal bool Ready => Time.unscaledTime >= resumeAt && (waitFor == null || waitFor.isDone);
+
+        internal void Advance()
+        {
+            waitFor = null;
+            while (stack.Count > 0)
+            {
+                IEnumerator top = stack.Peek();
+                if (!top.MoveNext()) { stack.Pop(); continue; }
+                object y = top.Current;
+                if (y is WaitForSecondsRealtime w) { resumeAt = Time.unscaledTime + w.waitTime; return; }
+                if (y is Networking.AsyncOperation op) { waitFor = op; return; }
+                if (y is IEnumerator nested) { stack.Push(nested); continue; }
+                return;
+            }
+        }
     }
 
-    public class YieldInstruction { }
-    public class CustomYieldInstruction : IEnumerator
-    {
-        public virtual bool keepWaiting => false;
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    public sealed class WaitForSecondsRealtime
     {
         public float waitTime;
         public WaitForSecondsRealtime(float time) { waitTime = time; }
@@ -208,6 +284,7 @@ namespace UnityEngine
             parentValue?.children.Remove(this);
             parentValue = p;
             p?.children.Add(this);
+            if (p != null) gameObject.scene = p.gameObject.scene;
             if (worldPositionStays)
             {
                 position = pos; rotation = rot;
@@ -229,35 +306,19 @@ namespace UnityEngine
             set => localPosition = parentValue == null ? value : parentValue.InverseTransformPoint(value);
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
 
-        public Matrix4x4 localToWorldMatrix => parentValue == null
-            ? Matrix4x4.TRS(localPosition, localRotation, localScale)
-            : parentValue.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public void Rotate(Vector3 euler, Space space = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(euler);
-            if (space == Space.Self) localRotation = localRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle, Space space)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, space == Space.Self ? axis : InverseTransformDirection(axis));
-            localRotation = localRotation * q;
-        }
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
+            => localRotation = localRotation * Quaternion.AngleAxis(angle, space == Space.Self ? axis : InverseTransformDirection(axis));
 
         public bool IsChildOf(Transform p)
         {
@@ -275,7 +336,7 @@ namespace UnityEngine
             return t;
         }
 
-        internal IEnumerable<Transform> Walk(bool includeInactive)
+        IEnumerable<Transform> Walk(bool includeInactive)
         {
             if (!includeInactive && !gameObject.activeInHierarchy) yield break;
             yield return this;
@@ -297,21 +358,25 @@ namespace UnityEngine
     }
 
     public enum Space { World, Self }
-
 }
 
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name { get; internal set; }
-        public bool isLoaded { get; internal set; }
-        public int buildIndex { get; internal set; }
+        sealed class Data { public string name; public bool loaded; }
+        Data data;
+        internal static readonly Scene DontDestroy = Make("DontDestroyOnLoad");
+        internal static Scene Make(string name) => new Scene { data = new Data { name = name, loaded = true } };
+        internal void Unload() => data.loaded = false;
+        internal bool Same(Scene other) => data == other.data;
+        public string name => data?.name ?? "";
+        public bool isLoaded => data != null && data.loaded;
     }
 
     public static class SceneManager
     {
-        internal static Scene active = new Scene { name = "Main Menu", isLoaded = true };
+        internal static Scene active = Scene.Make("Main Menu");
         public static Scene GetActiveScene() => active;
     }
 }
