@@ -57,6 +57,26 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        // Host hook: loads plug-in types onto the manager object that outlives every level, as BepInEx does, each
+        // after the plug-ins it depends on.
+        public static void Load(params Type[] pluginTypes)
+        {
+            var manager = new UnityEngine.GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            var pending = pluginTypes.ToList();
+            while (pending.Count > 0)
+            {
+                Type next = pending.FirstOrDefault(t => Attribute.GetCustomAttributes(t, typeof(BepInDependency)).Cast<BepInDependency>()
+                    .All(d => !pending.Any(p => Meta(p).GUID == d.DependencyGUID))) ?? pending[0];
+                pending.Remove(next);
+                var info = new PluginInfo { Metadata = Meta(next) };
+                PluginInfos[info.Metadata.GUID] = info;
+                info.Instance = (BaseUnityPlugin)manager.AddComponent(next);
+            }
+        }
+
+        static BepInPlugin Meta(Type t) => (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
     }
 }
 
@@ -171,6 +191,9 @@ namespace BepInEx.Configuration
                 }
             }
         }
+
+        public ConfigEntryBase this[string section, string key]
+            => entries.First(e => e.Definition.Section == section && e.Definition.Key == key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));

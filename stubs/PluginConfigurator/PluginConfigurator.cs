@@ -9,6 +9,21 @@ namespace PluginConfig.API
 {
     public class PluginConfigurator
     {
+        internal static readonly List<ConfigField> fields = new List<ConfigField>();
+
+        // Host hook: the mod is installed, so BepInEx lists it.
+        public static void Install()
+            => BepInEx.Bootstrap.Chainloader.PluginInfos["com.eternalUnion.pluginConfigurator"] = new BepInEx.PluginInfo();
+
+        // Host hook: the player changes a field on the settings page. False when no field has this guid.
+        public static bool Change(string guid, string value)
+        {
+            ConfigField field = fields.FindLast(f => f.guid == guid);
+            if (field == null) return false;
+            field.Change(value);
+            return true;
+        }
+
         public string displayName { get; }
         public string guid { get; }
         public ConfigPanel rootPanel { get; }
@@ -25,12 +40,13 @@ namespace PluginConfig.API
     {
         public string displayName { get; }
         public string guid { get; }
-        public bool interactable { get; set; } = true;
         protected ConfigField(ConfigPanel parent, string displayName, string guid)
         {
             this.displayName = displayName; this.guid = guid;
             parent.children.Add(this);
+            PluginConfigurator.fields.Add(this);
         }
+        internal abstract void Change(string text);
     }
 }
 
@@ -55,7 +71,12 @@ namespace PluginConfig.API.Fields
         public T value { get; set; }
         public event Action<T> postValueChangeEvent;
         protected ValueField(ConfigPanel parent, string displayName, string guid, T defaultValue) : base(parent, displayName, guid) { value = defaultValue; }
-        internal void Change(T v) { value = v; postValueChangeEvent?.Invoke(v); }
+        internal override void Change(string text)
+        {
+            Type t = typeof(T);
+            value = t.IsEnum ? (T)Enum.Parse(t, text, true) : (T)Convert.ChangeType(text, t, System.Globalization.CultureInfo.InvariantCulture);
+            postValueChangeEvent?.Invoke(value);
+        }
     }
 
     public class BoolField : ValueField<bool>

@@ -11,6 +11,7 @@ using UnityEngine.InputSystem;
 public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
 {
     static T instance;
+    // The live component of this kind.
     public static T Instance
     {
         get
@@ -18,7 +19,6 @@ public class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
             if (instance == null) instance = System.Linq.Enumerable.FirstOrDefault(FindObjectsOfType<T>());
             return instance;
         }
-        set => instance = value;
     }
 }
 
@@ -79,7 +79,7 @@ public class EnemyIdentifierIdentifier : MonoBehaviour
 public class CameraController : MonoSingleton<CameraController>
 {
     public Camera cam;
-    Camera hudCamera;
+    internal Camera hudCamera;
     public float defaultFov = 105f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -137,14 +137,22 @@ public class TimeController : MonoSingleton<TimeController>
     public float timeScale = 1f;
     public float timeScaleModifier = 1f;
 
+    float stopUntil = -1f;
+
+    // Stops time for a moment; it runs again at the game's scale when the stop is over.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void HitStop(float length) { Time.timeScale = 0f; }
+    public void HitStop(float length) { Time.timeScale = 0f; stopUntil = Mathf.Max(stopUntil, Time.unscaledTime + length); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TrueStop(float length) { Time.timeScale = 0f; }
+    public void TrueStop(float length) => HitStop(length);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SlowDown(float amount) { Time.timeScale = timeScale * timeScaleModifier * amount; }
+
+    void Update()
+    {
+        if (stopUntil >= 0f && Time.unscaledTime >= stopUntil) { stopUntil = -1f; Time.timeScale = timeScale * timeScaleModifier; }
+    }
 }
 
 public class HudMessageReceiver : MonoSingleton<HudMessageReceiver>
@@ -186,14 +194,16 @@ public class GunControl : MonoSingleton<GunControl>
 
 public class InputActionState
 {
-    public InputAction Action { get; } = new InputAction();
-    public bool WasPerformedThisFrame => false;
+    readonly KeyCode key;
+    public InputActionState(KeyCode key, string display) { this.key = key; Action = new InputAction(display); }
+    public InputAction Action { get; }
+    public bool WasPerformedThisFrame => Input.GetKeyDown(key);
 }
 
 public class PlayerInput
 {
-    public InputActionState Punch { get; } = new InputActionState();
-    public InputActionState Dodge { get; } = new InputActionState();
+    public InputActionState Punch { get; } = new InputActionState(KeyCode.F, "F");
+    public InputActionState Dodge { get; } = new InputActionState(KeyCode.LeftShift, "Left Shift");
 }
 
 public class InputManager : MonoSingleton<InputManager>
@@ -235,7 +245,8 @@ public class DefaultReferenceManager : MonoSingleton<DefaultReferenceManager>
 {
     public GameObject parryableFlash, unparryableFlash;
     public Shader masterShader;
-    public GameObject GetEnemyPrefab(EnemyType type) => null;
+    internal readonly Dictionary<EnemyType, GameObject> enemies = new Dictionary<EnemyType, GameObject>();
+    public GameObject GetEnemyPrefab(EnemyType type) => enemies.TryGetValue(type, out GameObject p) ? p : null;
 }
 
 public class PlayerTracker : MonoSingleton<PlayerTracker>

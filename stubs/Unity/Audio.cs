@@ -36,10 +36,11 @@ namespace UnityEngine
             get => clip != null ? (int)(position * clip.frequency) : 0;
             set => position = clip != null && clip.frequency > 0 ? (double)value / clip.frequency : 0;
         }
-        public void Play() { position = 0; isPlaying = clip != null; }
-        public void Pause() => isPlaying = false;
-        public void UnPause() => isPlaying = clip != null && position < clip.length;
-        public void Stop() { isPlaying = false; position = 0; }
+        bool paused;
+        public void Play() { position = 0; isPlaying = clip != null; paused = false; }
+        public void Pause() { paused = isPlaying; isPlaying = false; }
+        public void UnPause() { isPlaying |= paused; paused = false; }
+        public void Stop() { isPlaying = paused = false; position = 0; }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
 

@@ -149,8 +149,8 @@ namespace UnityEngine.InputSystem
 
     public class InputAction
     {
-        public string name { get; set; } = "";
-        internal string bindingDisplay = "";
+        readonly string bindingDisplay;
+        public InputAction(string bindingDisplay) { this.bindingDisplay = bindingDisplay; }
         public string GetBindingDisplayString() => bindingDisplay;
     }
 }

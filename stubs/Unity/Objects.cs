@@ -87,9 +87,10 @@ namespace UnityEngine
             if (value) foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) b.WakeIfActive();
         }
 
-        public T AddComponent<T>() where T : Component
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        internal Component AddComponent(Type type)
         {
-            var c = (T)Activator.CreateInstance(typeof(T), true);
+            var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
             (c as MonoBehaviour)?.WakeIfActive();

@@ -12,7 +12,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         internal virtual Vector3 LocalSize => Vector3.one;
-        internal Vector3 localCenter;
+        internal Vector3 localCenter;   // where the shape sits on its object
         public Bounds bounds
         {
             get
