@@ -20,7 +20,7 @@ namespace RapBattle.Tests
             Assert.Equal(8, Harmony.GetAllPatchedMethods().Count());
             Assert.DoesNotContain("Could not patch", Game.Log);
             Assert.Contains("[Info   :FUNKIN' IS FUEL] FUNKIN' IS FUEL 1.0.2 loaded. Throw your mic with M.", Game.Log);
-            Assert.Contains("Found 1 FNF charts with audio in " + Game.Data + " (Base game 1)", Game.Log);
+            Assert.Contains("Found 4 FNF charts with audio in " + Game.Data + " (Base game 2, Stand-in Mod 1, deep-mod 1)", Game.Log);
         }
 
         [Fact]
@@ -108,8 +108,9 @@ namespace RapBattle.Tests
             Game.Seconds(0.2f);
             Assert.Equal(1f, Time.timeScale);
 
+            int m0 = Game.Mark();
             Game.Key(KeyCode.M);
-            Assert.True(Game.Until(() => RapBattle.Active != null && RapBattle.Active.GetComponents<AudioSource>().Any(s => s.isPlaying), 6f));
+            Assert.True(Game.Until(() => RapBattle.Active != null && RapBattle.Active.GetComponents<AudioSource>().Any(s => s.isPlaying), 6f), Game.Since(m0));
             tc.HitStop(0.1f);
             tc.SlowDown(0.5f);
             Game.Seconds(0.2f);
