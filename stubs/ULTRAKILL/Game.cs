@@ -47,11 +47,14 @@ public class NewMovement : MonoSingleton<NewMovement>
         if (dead) return;
         hp = Mathf.Max(0, hp - damage);
         if (hp == 0) dead = true;
+        Console.WriteLine("[Player] took " + damage + " damage: " + (dead ? "dead" : hp + " hp"));
     }
 
     public void GetHealth(int health, bool silent, bool fromExplosion = false, bool bloodsplatter = true)
     {
-        if (!dead) hp = Mathf.Min(100, hp + health);
+        if (dead) return;
+        hp = Mathf.Min(100, hp + health);
+        Console.WriteLine("[Player] healed: " + hp + " hp");
     }
 }
 
@@ -62,11 +65,12 @@ public class EnemyIdentifier : MonoBehaviour
     public bool isBoss;
     public bool dead;
     public string FullName => enemyType.ToString();
-    public void InstaKill() { health = 0f; dead = true; }
+    public void InstaKill() => SimpleDamage(health);
     public void SimpleDamage(float damage)
     {
-        health -= damage;
-        if (health <= 0f) { health = 0f; dead = true; }
+        health = Mathf.Max(0f, health - damage);
+        dead = health <= 0f;
+        Console.WriteLine("[Enemy] " + FullName + (dead ? " dies" : " takes " + damage.ToString("0.##") + " damage: " + health.ToString("0.##") + " health left"));
     }
     public Transform GetCenter() => transform;
 }
@@ -172,7 +176,11 @@ public class StyleHUD : MonoSingleton<StyleHUD>
         items[id] = name;
     }
     public void AddPoints(int points, string pointID, GameObject sourceWeapon = null, EnemyIdentifier eid = null,
-        int count = -1, string prefix = "", string postfix = "") => totalPoints += points;
+        int count = -1, string prefix = "", string postfix = "")
+    {
+        totalPoints += points;
+        Console.WriteLine("[Style] +" + points + " " + items[pointID] + " (" + totalPoints + " in all)");
+    }
 }
 
 public class Punch : MonoBehaviour

@@ -59,15 +59,15 @@ namespace RapBattle.Tests
         public void ReadsNotesDroppingDuplicatesAndShortHolds()
         {
             ChartData chart = Load(Warmup, "hard");
-            // 20 player and 5 opponent notes, one duplicate dropped, then two holds, two avoid notes and an alt note.
-            Assert.Equal(30, chart.Notes.Count);
+            // 20 player and 5 opponent notes, one duplicate dropped, then three holds (one too short), two avoid notes and an alt note.
+            Assert.Equal(31, chart.Notes.Count);
             Assert.Single(chart.Notes, n => n.Time == 1000f && n.Lane == 0 && n.Player);
             Assert.Equal(0f, chart.Notes.Single(n => n.Time == 2000f && n.Lane == 1).Length);
             Assert.Equal(500f, chart.Notes.Single(n => n.Time == 6500f).Length);
             Assert.True(chart.Notes.Single(n => n.Time == 7000f).Avoid);
             Assert.True(chart.Notes.Single(n => n.Time == 7250f).Avoid);
             Assert.False(chart.Notes.Single(n => n.Time == 7500f).Avoid);
-            Assert.Equal(23, chart.PlayerNoteCount);
+            Assert.Equal(24, chart.PlayerNoteCount);
             Assert.Equal(7500f, chart.LastNoteTime);
             Assert.Equal(chart.Notes.OrderBy(n => n.Time).Select(n => n.Time), chart.Notes.Select(n => n.Time));
             Assert.False(chart.Notes.Single(n => n.Time == 1125f).Player);

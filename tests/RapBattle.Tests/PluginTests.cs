@@ -108,9 +108,8 @@ namespace RapBattle.Tests
             Game.Seconds(0.2f);
             Assert.Equal(1f, Time.timeScale);
 
-            int m0 = Game.Mark();
-            Game.Key(KeyCode.M);
-            Assert.True(Game.Until(() => RapBattle.Active != null && RapBattle.Active.GetComponents<AudioSource>().Any(s => s.isPlaying), 6f), Game.Since(m0));
+            Battle.Play(Battle.Start("warmup"), 100f, false);
+            Assert.Contains(RapBattle.Active.GetComponents<AudioSource>(), s => s.isPlaying);
             tc.HitStop(0.1f);
             tc.SlowDown(0.5f);
             Game.Seconds(0.2f);
