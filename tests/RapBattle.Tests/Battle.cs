@@ -11,10 +11,10 @@ namespace RapBattle.Tests
     {
         internal const float Step = 0.005f;
 
-        // A new level; then the mic thrown at the Filth with this song queued, up to the countdown.
-        internal static RapBattle Start(string id, string variation = "")
+        // The mic thrown at the Filth, with this song queued (else what the menu queued or a random one), up to the countdown.
+        internal static RapBattle Start(string id = null, string variation = "")
         {
-            SongLibrary.Queued = SongLibrary.All().Single(s => s.Id == id && s.Variation == variation);
+            if (id != null) SongLibrary.Queued = SongLibrary.All().Single(s => s.Id == id && s.Variation == variation);
             int mark = Game.Mark();
             Game.Key(KeyCode.M);
             // The chart is parsed on a worker thread: give it real time too.
