@@ -82,6 +82,7 @@ namespace UnityEngine
     public static class GUI
     {
         static string nextName = "";
+        internal static string focused = "";
         internal static readonly List<string> lines = new List<string>();
         internal static int fields, sliders;
 
@@ -90,7 +91,10 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void SetNextControlName(string name) => nextName = name;
-        public static string GetNameOfFocusedControl() => GUIUtility.keyboardControl != 0 ? nextName : "";
+        public static string GetNameOfFocusedControl() => GUIUtility.keyboardControl != 0 ? focused : "";
+
+        // The name given to the next control, which it takes.
+        internal static string TakeName() { string n = nextName; nextName = ""; return n; }
         public static void Label(Rect position, string text) => Show(text);
         public static void Label(Rect position, string text, GUIStyle style) => Show(text);
         public static void DrawTexture(Rect position, Texture image) { }
@@ -137,8 +141,13 @@ namespace UnityEngine
         public static string TextField(string text, params GUILayoutOption[] options)
         {
             int n = ++GUI.fields;
+            string name = GUI.TakeName();
             GUI.Show("{field " + n + ": " + text + "}");
-            return Event.current.field == n ? Event.current.text : text;
+            if (Event.current.field != n) return text;
+            // The host typed here: the field has the keyboard for this event.
+            GUIUtility.keyboardControl = n;
+            GUI.focused = name;
+            return Event.current.text;
         }
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
         {

@@ -57,6 +57,8 @@ namespace UnityEngine
                 Event e = queued.Dequeue();
                 Gui(e);
                 if (e.click != null && e.matches < e.nth) Console.WriteLine("[Host] nothing on screen to click: \"" + e.click + "\" " + e.nth);
+                // Typing ends as if the player pressed Enter: the field lets the keyboard go.
+                if (e.field >= 0) { GUIUtility.keyboardControl = 0; UnityEngine.GUI.focused = ""; }
             }
             UnityEngine.GUI.lines.Clear();
             Gui(new Event { type = EventType.Repaint });
