@@ -15,6 +15,9 @@ namespace PluginConfig.API
         public static void Install()
             => BepInEx.Bootstrap.Chainloader.PluginInfos["com.eternalUnion.pluginConfigurator"] = new BepInEx.PluginInfo();
 
+        // Host hook: what the settings page shows in a field; null when no field has this guid.
+        public static object FieldValue(string guid) => fields.FindLast(f => f.guid == guid)?.Value;
+
         // Host hook: the player changes a field on the settings page. False when no field has this guid.
         public static bool Change(string guid, string value)
         {
@@ -47,6 +50,7 @@ namespace PluginConfig.API
             PluginConfigurator.fields.Add(this);
         }
         internal abstract void Change(string text);
+        internal abstract object Value { get; }
     }
 }
 
@@ -71,6 +75,7 @@ namespace PluginConfig.API.Fields
         public T value { get; set; }
         public event Action<T> postValueChangeEvent;
         protected ValueField(ConfigPanel parent, string displayName, string guid, T defaultValue) : base(parent, displayName, guid) { value = defaultValue; }
+        internal override object Value => value;
         internal override void Change(string text)
         {
             Type t = typeof(T);
