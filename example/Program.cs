@@ -37,6 +37,7 @@ static class Program
                 catch (Exception e) { Console.WriteLine("[Host] " + line + ": " + e.Message); }
             }
             else if (lines.IsCompleted) return;
+            Steamworks.SteamClient.RunCallbacks();
             Host.Step(Frame);
             frames++;
             int wait = (int)(frames * Frame * 1000 - clock.ElapsedMilliseconds);
@@ -72,6 +73,7 @@ static class Program
             case "pause": OptionsManager.Instance.Pause(); break;
             case "unpause": OptionsManager.Instance.UnPause(); break;
             case "level": StandInLevel.Build(rest); break;
+            case "lobby": Steamworks.SteamMatchmaking.JoinLobby(ulong.Parse(w[1])); break;
             case "set": if (!PluginConfigurator.Change(w[1], w.Length > 2 ? w[2] : "")) Console.WriteLine("[Host] no setting " + w[1]); break;
             case "quit": return false;
             default: Console.WriteLine("[Host] unknown command: " + line); break;

@@ -43,10 +43,10 @@ namespace RapBattle.Tests
         internal static string Since(int mark) { lock (log) return log.ToString(mark, log.Length - mark); }
 
         // A new level, with the song scan done and the player started; returns the log mark before it.
-        internal static int NewLevel()
+        internal static int NewLevel(string name = null)
         {
             int mark = Mark();
-            StandInLevel.Build("Level " + ++levels);
+            StandInLevel.Build(name ?? "Level " + ++levels);
             for (int i = 0; i < 2000 && !SongLibrary.Ready; i++) { Host.Step(Frame); Thread.Sleep(5); }
             Host.Step(Frame);
             return mark;
