@@ -47,10 +47,15 @@ namespace Steamworks
             Directory.CreateDirectory(Inbox(me));
             Directory.CreateDirectory(Path.GetDirectoryName(PlayerFile(me)));
             File.WriteAllText(PlayerFile(me), Name);
+            string[] mine = { PlayerFile(me), Path.Combine(Dir, "lobbies") };
             AppDomain.CurrentDomain.ProcessExit += (_, __) =>
             {
-                foreach (ulong lobby in SteamMatchmaking.joined) File.Delete(Lobby.MemberFile(lobby, me));
-                File.Delete(PlayerFile(me));
+                try
+                {
+                    foreach (ulong lobby in SteamMatchmaking.joined) File.Delete(Path.Combine(mine[1], lobby.ToString(), me.ToString()));
+                    File.Delete(mine[0]);
+                }
+                catch (IOException) { }   // the folder is gone already
             };
         }
 
