@@ -142,6 +142,10 @@ namespace BepInEx.Configuration
             get => BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue is bool b ? (b ? "true" : "false") : BoxedValue?.ToString() ?? "";
         }
         internal abstract void SetText(string text);
+
+        // A setting's value from its text in the file (or as typed on a settings page).
+        internal static T Parse<T>(string text)
+            => typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), text, true) : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -160,12 +164,7 @@ namespace BepInEx.Configuration
             }
         }
         public override object BoxedValue { get => value; set => Value = (T)value; }
-        internal override void SetText(string text)
-        {
-            Type t = typeof(T);
-            value = t.IsEnum ? (T)Enum.Parse(t, text, true) : t == typeof(string) ? (T)(object)text
-                : (T)Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
-        }
+        internal override void SetText(string text) => value = Parse<T>(text);
     }
 
     public class ConfigFile

@@ -78,8 +78,7 @@ namespace PluginConfig.API.Fields
         internal override object Value => value;
         internal override void Change(string text)
         {
-            Type t = typeof(T);
-            value = t.IsEnum ? (T)Enum.Parse(t, text, true) : (T)Convert.ChangeType(text, t, System.Globalization.CultureInfo.InvariantCulture);
+            value = BepInEx.Configuration.ConfigEntryBase.Parse<T>(text);
             postValueChangeEvent?.Invoke(value);
         }
     }

@@ -110,7 +110,7 @@ namespace Steamworks
             return null;
         }
 
-        public static bool AcceptP2PSessionWithUser(SteamId user) => accepted.Add(user.Value) || true;
+        public static bool AcceptP2PSessionWithUser(SteamId user) { accepted.Add(user.Value); return true; }
 
         internal static void Poll()
         {

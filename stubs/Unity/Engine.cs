@@ -85,16 +85,7 @@ namespace UnityEngine
     {
         public override Bounds bounds => MeshBounds(GetComponent<MeshFilter>()?.sharedMesh, transform);
         internal static Bounds MeshBounds(Mesh mesh, Transform t)
-        {
-            if (mesh == null) return new Bounds(t.position, Vector3.zero);
-            Bounds local = mesh.bounds, world = new Bounds(t.TransformPoint(local.center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                var c = new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f);
-                world.Encapsulate(t.TransformPoint(local.center + Vector3.Scale(local.extents, c)));
-            }
-            return world;
-        }
+            => mesh == null ? new Bounds(t.position, Vector3.zero) : t.WorldBounds(mesh.bounds);
     }
 
     public class SkinnedMeshRenderer : Renderer

@@ -91,10 +91,9 @@ namespace UnityEngine
         // A key or mouse button goes down: pressed this coming frame, and a KeyDown or MouseDown for the GUI.
         public static void Press(KeyCode code)
         {
-            ButtonControl c = Input.Control(code);
-            if (c != null) { c.pressed = true; c.pressedFrame = Time.frameCount + 1; }
-            Input.held.Add(code);
-            Input.downFrame[code] = Time.frameCount + 1;
+            ButtonControl c = Input.Button(code);
+            c.pressed = true;
+            c.pressedFrame = Time.frameCount + 1;
             bool mouse = code >= KeyCode.Mouse0 && code <= KeyCode.Mouse6;
             Loop.queued.Enqueue(mouse ? new Event { type = EventType.MouseDown, button = code - KeyCode.Mouse0 }
                 : new Event { type = EventType.KeyDown, keyCode = code });
@@ -102,9 +101,7 @@ namespace UnityEngine
 
         public static void Release(KeyCode code)
         {
-            ButtonControl c = Input.Control(code);
-            if (c != null) c.pressed = false;
-            Input.held.Remove(code);
+            Input.Button(code).pressed = false;
         }
 
         // Clicks the nth button, toggle or grid option showing this text.

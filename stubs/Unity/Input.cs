@@ -36,10 +36,18 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        internal static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
-        public static bool GetKey(KeyCode key) => held.Contains(key) || GetKeyDown(key);
-        public static bool GetKeyDown(KeyCode key) => downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
+        // Keys the Input System has no control for are held here.
+        static readonly Dictionary<KeyCode, ButtonControl> legacy = new Dictionary<KeyCode, ButtonControl>();
+        public static bool GetKey(KeyCode key) => Button(key).isPressed || GetKeyDown(key);
+        public static bool GetKeyDown(KeyCode key) => Button(key).wasPressedThisFrame;
+
+        // The button behind a key or mouse button.
+        internal static ButtonControl Button(KeyCode code)
+        {
+            ButtonControl c = Control(code);
+            if (c == null && !legacy.TryGetValue(code, out c)) legacy[code] = c = new ButtonControl();
+            return c;
+        }
 
         // The Input System key for a KeyCode, by name as Unity names them.
         internal static Key ToKey(KeyCode code)

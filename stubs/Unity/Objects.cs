@@ -193,7 +193,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
-        internal readonly List<Coroutine> routines = new List<Coroutine>();
+        internal List<Coroutine> routines = new List<Coroutine>();
 
         internal void WakeIfActive()
         {
@@ -226,7 +226,7 @@ namespace UnityEngine
         {
             var c = (MonoBehaviour)base.Copy();
             c.awoken = c.started = false;
-            typeof(MonoBehaviour).GetField(nameof(routines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, new List<Coroutine>());
+            c.routines = new List<Coroutine>();
             return c;
         }
     }
@@ -312,6 +312,16 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
+
+        // A box in this transform's space, as the world-aligned box around its eight corners.
+        internal Bounds WorldBounds(Bounds local)
+        {
+            var world = new Bounds(TransformPoint(local.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                world.Encapsulate(TransformPoint(local.center + Vector3.Scale(local.extents,
+                    new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f))));
+            return world;
+        }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;

@@ -13,19 +13,7 @@ namespace UnityEngine
         public bool isTrigger { get; set; }
         internal virtual Vector3 LocalSize => Vector3.one;
         internal Vector3 localCenter;   // where the shape sits on its object
-        public Bounds bounds
-        {
-            get
-            {
-                Vector3 s = Vector3.Scale(transform.lossyScale, LocalSize);
-                var b = new Bounds(transform.TransformPoint(localCenter), Vector3.zero);
-                Vector3 e = s * 0.5f;
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(localCenter) + transform.rotation *
-                        new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
-                return b;
-            }
-        }
+        public Bounds bounds => transform.WorldBounds(new Bounds(localCenter, LocalSize));
     }
 
     public sealed class BoxCollider : Collider
