@@ -59,7 +59,7 @@ namespace RapBattle
             {
                 if (i > 0)
                 {
-                    beat += (pairs[i].Key - pairs[i - 1].Key) * pairs[i - 1].Value / 60000f;
+                    beat += (pairs[i].Key - changes[i - 1].Time) * pairs[i - 1].Value / 60000f;
                 }
                 Change c = new Change();
                 c.Time = i == 0 ? Math.Min(0f, pairs[i].Key) : pairs[i].Key;

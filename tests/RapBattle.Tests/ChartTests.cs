@@ -103,6 +103,10 @@ namespace RapBattle.Tests
             Assert.Equal(500f, c.CrochetAt(1000f), 2);
             Assert.Equal(400f, c.CrochetAt(4500f), 2);
             Assert.Equal(150f, c.BpmAt(4000f));
+            // A first time change after 0 holds from 0, and the beats run on across the next one.
+            c = new Conductor(new() { 1000f, 5000f }, new() { 120f, 150f });
+            Assert.Equal(10f, c.BeatAt(5000f), 3);
+            Assert.Equal(5000f, c.MsAtBeat(10f), 2);
         }
     }
 }

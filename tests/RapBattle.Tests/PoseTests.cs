@@ -138,6 +138,9 @@ namespace RapBattle.Tests
             Assert.Null(b.EnemyPoser.Custom.Get("left"));
             Battle.Play(b, 1150f);
             Assert.True(Quaternion.Angle(posed, LeftArm().localRotation) > 30f);
+            // V1's placeholder has three playable clips: each of the four lanes still gets a pose of its own.
+            var auto = new AutoClips(b.V1Poser.Rig.Clips, "V1");
+            Assert.Equal(4, Enumerable.Range(0, 4).Select(n => auto.Sing[n].name + "@" + auto.SingAt[n]).Distinct().Count());
         }
     }
 }

@@ -55,7 +55,7 @@ namespace RapBattle
             for (int n = 0; n < 4; n++)
             {
                 Sing[n] = playable[n % playable.Count];
-                SingAt[n] = playable.Count >= 4 ? 0.45f : spread[(n / playable.Count + n) % 4];
+                SingAt[n] = playable.Count >= 4 ? 0.45f : spread[n];
             }
 
             // Reactions first, else a sing; any attack, else a sing.
