@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RapBattle.Tests
 {
-    // A whole rap battle (src/FunkinIsFuel/FunkinIsFuel.cs) and the rules it rests on.
+    // A whole rap battle (src/RapBattle.cs) and the rules it rests on.
     public class BattleTests
     {
         [Fact]

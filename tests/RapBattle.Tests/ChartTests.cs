@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RapBattle.Tests
 {
-    // The chart rules every battle rests on (src/RapBattle/Chart.cs), read from the FNF folder in data/.
+    // The chart rules every battle rests on (src/Chart.cs), read from the FNF folder in data/.
     public class ChartTests
     {
         static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");

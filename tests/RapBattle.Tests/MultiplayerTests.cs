@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RapBattle.Tests
 {
-    // Shared battles over the Steam stand-in (src/mod/Multiplayer.cs): the tests are Bob, watching; Alice is the
+    // Shared battles over the Steam stand-in (src/Multiplayer.cs): the tests are Bob, watching; Alice is the
     // example, run as a second process sharing the stand-in's folder.
     public class MultiplayerTests
     {

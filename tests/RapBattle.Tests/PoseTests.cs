@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RapBattle.Tests
 {
-    // The pose maker (src/RapBattle/PoseEditor.cs) and the pose files (src/RapBattle/Pose.cs) battles play.
+    // The pose maker (src/PoseEditor.cs) and the pose files (src/PoseSet.cs) battles play.
     public class PoseTests
     {
         static string FileOf(string character) => Path.Combine(PoseSet.Folder, character + ".json");

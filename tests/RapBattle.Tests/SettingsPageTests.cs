@@ -5,7 +5,7 @@ using Xunit;
 
 namespace RapBattle.Tests
 {
-    // The in-game settings page (src/RapBattle/ConfigMenu.cs) on the PluginConfigurator stand-in.
+    // The in-game settings page (src/ConfigMenu.cs) on the PluginConfigurator stand-in.
     public class SettingsPageTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RapBattle.Tests
 {
-    // Finding FNF and indexing its songs (src/true_rap_battle/FnfLocator.cs, src/BepInEx/SongLibrary.cs).
+    // Finding FNF and indexing its songs (src/FnfLocator.cs, src/SongLibrary.cs).
     public class SongTests
     {
         static string Songs(params string[] parts) => Path.Combine(new[] { Game.Data, "assets", "songs" }.Concat(parts).ToArray());
