@@ -1,9 +1,3 @@
-using System;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.Audio;
-
 namespace RapBattle {
     // One attack as it travels: its index and how it ended.
     struct RemoteAttack {

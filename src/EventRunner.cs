@@ -1,9 +1,6 @@
-using System;
 using System.Globalization;
-using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace RapBattle
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Steamworks;
 using Steamworks.Data;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

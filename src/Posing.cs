@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RapBattle
 {

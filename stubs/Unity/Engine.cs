@@ -255,8 +255,3 @@ namespace UnityEngine.Rendering
     public enum IndexFormat { UInt16, UInt32 }
     public enum CullMode { Off, Front, Back }
 }
-
-namespace UnityEngine.UI
-{
-    public class Graphic : Behaviour { }
-}

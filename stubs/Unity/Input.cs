@@ -175,8 +175,3 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl { }
 }
-
-namespace UnityEngine.InputSystem.UI
-{
-    public class InputSystemUIInputModule : Behaviour { }
-}
