@@ -130,8 +130,7 @@ namespace RapBattle
         internal static ChartData Load(SongEntry song, string preferred, Random rng, out string error)
         {
             error = null;
-            string text = File.ReadAllText(song.ChartPath);
-            JObject root = JObject.Parse(text);
+            JObject root = JObject.Parse(File.ReadAllText(song.ChartPath));
             JObject notes = root["notes"] as JObject;
             if (notes == null)
             {

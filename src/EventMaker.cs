@@ -19,9 +19,9 @@ namespace RapBattle
             if (!chart.EventNames.Contains("FocusCamera"))
             {
                 int last = -1;
-                for (int beat = 0; beat * 4 < endBeat; beat++)
+                for (int stretch = 0; stretch * 4 < endBeat; stretch++)
                 {
-                    float s = con.MsAtBeat(beat * 4), e = con.MsAtBeat(beat * 4 + 4);
+                    float s = con.MsAtBeat(stretch * 4), e = con.MsAtBeat(stretch * 4 + 4);
                     int p = 0, d = 0;
                     foreach (var n in chart.Notes)
                     {
@@ -45,11 +45,11 @@ namespace RapBattle
             string[] fx = { "flash", "shake", "punch", "sway", "lights", "hey", "bop", "glitch", "zoom" };
             for (float bar = 16; bar + 16 <= endBeat; bar += 16)
             {
-                float beat = con.MsAtBeat(bar);
+                float barMs = con.MsAtBeat(bar);
                 // only bars that actually have notes - empty stretches are breathers
                 bool notes = false;
                 foreach (var n in chart.Notes)
-                    if (n.Time >= beat && n.Time < con.MsAtBeat(bar + 16)) { notes = true; break; }
+                    if (n.Time >= barMs && n.Time < con.MsAtBeat(bar + 16)) { notes = true; break; }
                 if (!notes) continue;
                 if (rng.NextDouble() < 0.25) continue;
 
@@ -57,11 +57,11 @@ namespace RapBattle
                 switch (pick)
                 {
                     case "flash":
-                        into.Add(Make(beat, "MFFlash", new JObject {
+                        into.Add(Make(barMs, "MFFlash", new JObject {
                             { "color", "#FFFFFF" }, { "duration", 4 }, { "strength", 0.35 } }));
                         break;
                     case "shake":
-                        into.Add(Make(beat, "MFShake", new JObject {
+                        into.Add(Make(barMs, "MFShake", new JObject {
                             { "intensity", 0.004 }, { "duration", 6 } }));
                         break;
                     case "punch":
@@ -70,14 +70,14 @@ namespace RapBattle
                                 new JValue(0.06)));
                         break;
                     case "sway":
-                        into.Add(Make(beat, "MFStrumFX", new JObject {
+                        into.Add(Make(barMs, "MFStrumFX", new JObject {
                             { "mode", "sway" }, { "amount", 0.35 }, { "speed", 0.5 } }));
                         into.Add(Make(con.MsAtBeat(bar + 15), "MFStrumFX", new JObject {
                             { "mode", "off" } }));
                         break;
                     case "lights":
                         string[] cols = { "#FF6D43FF", "#FFFF43A1", "#FF43FFD2", "#FFFFE943", "#FF8A43FF" };
-                        into.Add(Make(beat, "sserafimPulseLights", new JObject {
+                        into.Add(Make(barMs, "sserafimPulseLights", new JObject {
                             { "enabled", true },
                             { "colors", new JArray { cols[rng.Next(cols.Length)], cols[rng.Next(cols.Length)] } },
                             { "intensities", new JArray { 0.6, 0.8 } } }));
@@ -89,18 +89,18 @@ namespace RapBattle
                             { "target", rng.Next(2) == 0 ? "bf" : "dad" }, { "anim", "hey" } }));
                         break;
                     case "bop":
-                        into.Add(Make(beat, "SetCameraBop", new JObject {
+                        into.Add(Make(barMs, "SetCameraBop", new JObject {
                             { "rate", 1 }, { "intensity", 1.5 } }));
                         into.Add(Make(con.MsAtBeat(bar + 8), "SetCameraBop", new JObject {
                             { "rate", 4 }, { "intensity", 1 } }));
                         break;
                     case "glitch":
-                        into.Add(Make(beat, "MFGlitch", new JObject {
+                        into.Add(Make(barMs, "MFGlitch", new JObject {
                             { "intensity", 0.4 }, { "duration", 4 } }));
                         break;
                     case "zoom":
                         // zoom in, then ease back
-                        into.Add(Make(beat, "ZoomCamera", new JObject {
+                        into.Add(Make(barMs, "ZoomCamera", new JObject {
                             { "zoom", 1.25 }, { "duration", 16 }, { "ease", "expoOut" } }));
                         into.Add(Make(con.MsAtBeat(bar + 8), "ZoomCamera", new JObject {
                             { "zoom", 1 }, { "duration", 8 }, { "ease", "quadInOut" } }));

@@ -205,7 +205,7 @@ namespace RapBattle
                 if (filter.Length > 0 && text.ToLowerInvariant().IndexOf(filter, StringComparison.Ordinal) < 0)
                     continue;
                 shown++;
-                GUI.color = (object)entry == (object)picked ? new Color(1f, 0.85f, 0.3f) : Color.white;
+                GUI.color = entry == picked ? new Color(1f, 0.85f, 0.3f) : Color.white;
                 if (GUILayout.Button(text, label)) SongLibrary.Queued = entry;
             }
             GUI.color = Color.white;

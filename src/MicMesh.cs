@@ -96,7 +96,7 @@ namespace RapBattle
                     mesh.name = SongLibrary.Str(md["name"], "mic");
                     if (vc > 65000)
                     {
-                        mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+                        mesh.indexFormat = IndexFormat.UInt32;
                     }
                     mesh.vertices = verts;
                     mesh.normals = norms;

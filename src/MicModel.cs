@@ -42,7 +42,6 @@ namespace RapBattle
                 go.transform.localScale = Vector3.one * length;
                 return go;
             }
-            float scale02 = length / 0.3f;
             // The handle and its end cap, the red band and the neck ring.
             Part(PrimitiveType.Cylinder, mic, new Vector3(0f, 0f, 0f), new Vector3(0.045f, 0.09f, 0.045f), Lit("handle", new Color(0.13f, 0.13f, 0.15f)), layer);
             Part(PrimitiveType.Sphere, mic, new Vector3(0f, -0.09f, 0f), new Vector3(0.045f, 0.03f, 0.045f), Lit("handle", new Color(0.13f, 0.13f, 0.15f)), layer);
@@ -50,7 +49,7 @@ namespace RapBattle
             Part(PrimitiveType.Cylinder, neck, new Vector3(0f, 0.10f, 0f), new Vector3(0.062f, 0.02f, 0.062f), Lit("neck", new Color(0.5f, 0.5f, 0.55f)), layer);
             // The grille ball.
             Part(PrimitiveType.Sphere, head, new Vector3(0f, 0.145f, 0f), new Vector3(0.088f, 0.088f, 0.088f), Lit("head", new Color(0.78f, 0.8f, 0.84f)), layer);
-            go.transform.localScale = Vector3.one * scale02;
+            go.transform.localScale = Vector3.one * (length / 0.3f);
             return go;
         }
 
@@ -163,8 +162,7 @@ namespace RapBattle
             {
                 return null;
             }
-            MeshRenderer[] renderers = UnityEngine.Object.FindObjectsOfType<MeshRenderer>();
-            foreach (MeshRenderer r in renderers)
+            foreach (MeshRenderer r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
             {
                 Material m = r.sharedMaterial;
                 if (m != null && m.shader == master && m.HasProperty("_MainTex"))
@@ -212,8 +210,7 @@ namespace RapBattle
         internal static void SetLayer(GameObject go, int layer)
         {
             go.layer = layer;
-            Transform[] all = go.GetComponentsInChildren<Transform>(true);
-            foreach (Transform t in all)
+            foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
             {
                 t.gameObject.layer = layer;
             }

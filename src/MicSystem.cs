@@ -80,9 +80,9 @@ namespace RapBattle {
                 var r = gc.currentWeapon.GetComponentInChildren<Renderer>(true);
                 if (r != null) return r.gameObject.layer;
             }
-            var fcx = MonoSingleton<FistControl>.Instance;
-            if (fcx != null && fcx.currentArmObject != null) {
-                var r = fcx.currentArmObject.GetComponentInChildren<Renderer>(true);
+            var fc = MonoSingleton<FistControl>.Instance;
+            if (fc != null && fc.currentArmObject != null) {
+                var r = fc.currentArmObject.GetComponentInChildren<Renderer>(true);
                 if (r != null) return r.gameObject.layer;
             }
             int aot = LayerMask.NameToLayer("AlwaysOnTop");

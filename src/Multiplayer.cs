@@ -225,7 +225,7 @@ namespace RapBattle
         {
             MemoryStream ms;
             BinaryWriter w = Begin(ack ? Msg.HelloAck : Msg.Hello, out ms);
-            w.Write("1.0.2");
+            w.Write(RapBattlePlugin.Version);
             w.Write(scene);
             w.Write(myName);
             Send(to, ms.ToArray(), true);
@@ -398,14 +398,13 @@ namespace RapBattle
 
         internal static RemoteBattle ReadStart(BinaryReader r, ulong from, string name)
         {
-            var b = new RemoteBattle
+            return new RemoteBattle
             {
                 From = from, PlayerName = name ?? "", LastHeard = Time.unscaledTime,
                 Id = r.ReadInt32(), Scene = r.ReadString(), EnemyType = r.ReadInt32(), EnemyName = r.ReadString(), EnemyKey = r.ReadString(),
                 Boss = r.ReadBoolean(), BossK = r.ReadSingle(), EnemyPos = NetIO.ReadVector(r), EnemyRot = NetIO.ReadQuaternion(r), PlayerPos = NetIO.ReadVector(r),
                 Layout = StageLayout.Read(r), V1Poses = r.ReadString(), EnemyPoses = r.ReadString(),
             };
-            return b;
         }
 
         internal void Read(Net.Msg type, BinaryReader r)
@@ -459,8 +458,7 @@ namespace RapBattle
             int ec = NetIO.Count(r, 200000);
             for (int i = 0; i < ec; i++)
             {
-                var e = new EventData { Time = r.ReadSingle(), Name = r.ReadString(), Value = NetIO.ParseJson(r.ReadString()) };
-                Events.Add(e);
+                Events.Add(new EventData { Time = r.ReadSingle(), Name = r.ReadString(), Value = NetIO.ParseJson(r.ReadString()) });
             }
             int ac = NetIO.Count(r, 100000);
             for (int i = 0; i < ac; i++)
@@ -484,7 +482,7 @@ namespace RapBattle
             Health = r.ReadSingle();
             Score = r.ReadSingle();
             Combo = r.ReadInt32(); MaxCombo = r.ReadInt32(); Misses = r.ReadInt32();
-            for (int lane = 0; lane < 4; lane++) Judged[lane] = r.ReadInt32();
+            for (int rating = 0; rating < 4; rating++) Judged[rating] = r.ReadInt32();
             AccSum = r.ReadSingle(); AccCount = r.ReadInt32();
             HeldMask = r.ReadByte();
             Synced = true;

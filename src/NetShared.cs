@@ -39,7 +39,7 @@ namespace RapBattle
         public static Vector3 ReadVector(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public static void Write(BinaryWriter w, Quaternion q) { w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); }
         public static Quaternion ReadQuaternion(BinaryReader r) => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
-        public static void Write(BinaryWriter w, List<float> list) { w.Write(list.Count); foreach (float f in list) { float v = f; w.Write(v); } }
+        public static void Write(BinaryWriter w, List<float> list) { w.Write(list.Count); foreach (float f in list) w.Write(f); }
         public static List<float> ReadFloats(BinaryReader r) { int n = Count(r, 100000); var list = new List<float>(n); for (int i = 0; i < n; i++) list.Add(r.ReadSingle()); return list; }
 
         // A count read off the network can't be trusted: a corrupt one can't ask for a few trillion of anything.

@@ -14,7 +14,7 @@ namespace RapBattle
     /// enemy to start a rap battle against it.
     /// </summary>
     [BepInPlugin(Guid, "FUNKIN' IS FUEL", Version)]
-    [BepInDependency("com.eternalUnion.pluginConfigurator", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ConfigMenu.PluginConfiguratorGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class RapBattlePlugin : BaseUnityPlugin
     {
         public const string Guid = "funkinisfuel.ultrakill";
@@ -136,7 +136,7 @@ namespace RapBattle
             var harmony = new Harmony(Guid);
             Patches.Apply(harmony);
 
-            if (Chainloader.PluginInfos.ContainsKey("com.eternalUnion.pluginConfigurator"))
+            if (Chainloader.PluginInfos.ContainsKey(ConfigMenu.PluginConfiguratorGuid))
             {
                 try { ConfigMenu.Build(); }
                 catch (Exception e) { Log.LogWarning("Could not add the in-game settings page: " + e); }

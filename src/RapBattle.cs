@@ -1342,7 +1342,7 @@ namespace RapBattle
 
         // --- host side ---
 
-        static byte[] Packet(MemoryStream ms, System.IO.BinaryWriter w) { w.Flush(); return ms.ToArray(); }
+        static byte[] Packet(MemoryStream ms, BinaryWriter w) { w.Flush(); return ms.ToArray(); }
 
         void ShareStart()
         {
@@ -1360,7 +1360,7 @@ namespace RapBattle
 
         byte[] BuildStart(bool poses)
         {
-            MemoryStream ms; System.IO.BinaryWriter w = Net.Begin(Net.Msg.Start, out ms);
+            MemoryStream ms; BinaryWriter w = Net.Begin(Net.Msg.Start, out ms);
             w.Write(netId);
             w.Write(Net.Scene);
             w.Write((int)eid.enemyType);
@@ -1391,7 +1391,7 @@ namespace RapBattle
 
         byte[] BuildSong()
         {
-            MemoryStream ms; System.IO.BinaryWriter w = Net.Begin(Net.Msg.Song, out ms);
+            MemoryStream ms; BinaryWriter w = Net.Begin(Net.Msg.Song, out ms);
             w.Write(netId);
             SongEntry s = Chart.Song;
             w.Write(s.Key); w.Write(s.Id ?? ""); w.Write(s.Variation ?? ""); w.Write(s.Source ?? "");
@@ -1439,7 +1439,7 @@ namespace RapBattle
 
         byte[] BuildSync(bool paused)
         {
-            MemoryStream ms; System.IO.BinaryWriter w = Net.Begin(Net.Msg.Sync, out ms);
+            MemoryStream ms; BinaryWriter w = Net.Begin(Net.Msg.Sync, out ms);
             w.Write(netId);
             w.Write(++syncSeq);
             w.Write((byte)phase);
@@ -1460,7 +1460,7 @@ namespace RapBattle
             if (n != null && (noteIndex == null || !noteIndex.TryGetValue(n, out idx))) return;
             try
             {
-                MemoryStream ms; System.IO.BinaryWriter w = Net.Begin(Net.Msg.Note, out ms);
+                MemoryStream ms; BinaryWriter w = Net.Begin(Net.Msg.Note, out ms);
                 w.Write(netId); w.Write(kind); w.Write(idx); w.Write(rating); w.Write(Combo);
                 Net.Broadcast(Packet(ms, w), true);
             }
@@ -1474,7 +1474,7 @@ namespace RapBattle
             if (idx < 0) return;
             try
             {
-                MemoryStream ms; System.IO.BinaryWriter w = Net.Begin(Net.Msg.Attack, out ms);
+                MemoryStream ms; BinaryWriter w = Net.Begin(Net.Msg.Attack, out ms);
                 w.Write(netId); w.Write(idx);
                 w.Write((byte)((a.Success ? 1 : 0) | (a.Parried ? 2 : 0)));
                 Net.Broadcast(Packet(ms, w), true);
@@ -1489,7 +1489,7 @@ namespace RapBattle
             try
             {
                 Net.Broadcast(BuildSync(false), true);       // the final state, sent reliably
-                MemoryStream ms; System.IO.BinaryWriter w = Net.Begin(Net.Msg.End, out ms);
+                MemoryStream ms; BinaryWriter w = Net.Begin(Net.Msg.End, out ms);
                 w.Write(netId); w.Write((byte)result);
                 Net.Broadcast(Packet(ms, w), true);
             }
@@ -1695,13 +1695,13 @@ namespace RapBattle
         static SongEntry FindLocalSong(RemoteBattle rb)
         {
             if (!SongLibrary.Ready) return null;
-            SongEntry byKey = null;
+            SongEntry byId = null;
             foreach (SongEntry s in SongLibrary.All())
             {
                 if (s.Key == rb.SongKey) return s;
-                if (byKey == null && s.Id == rb.SongId && (s.Variation ?? "") == rb.Variation) byKey = s;
+                if (byId == null && s.Id == rb.SongId && (s.Variation ?? "") == rb.Variation) byId = s;
             }
-            return byKey;
+            return byId;
         }
 
         ChartData RemoteChart(SongEntry local)
