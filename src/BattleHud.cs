@@ -112,9 +112,9 @@ namespace RapBattle
             if (where == "Off") return false;
             if (where == "Center") return true;
             // over the field, sized to its notes
-            float up = DownAmount();
-            float strums = Mathf.Lerp(100, 620, up);
-            float ratingY = strums + Mathf.Lerp(75, -75, up);
+            float down = DownAmount();
+            float strums = Mathf.Lerp(100, 620, down);
+            float ratingY = strums + Mathf.Lerp(75, -75, down);
             float fieldX = RapBattlePlugin.Middlescroll.Value ? 300 : 640;
             at = new Vector2(fieldX, ratingY);
             scale = 0.5f;
@@ -316,10 +316,10 @@ namespace RapBattle
 
         private float StrumX(bool player, int lane)
         {
-            float playerX = 112f + lane * 112f;
-            float middleX = RapBattlePlugin.Middlescroll.Value ? 472f + lane * 112f : 832f + lane * 112f;
+            float enemyX = 112f + lane * 112f;
+            float playerX = RapBattlePlugin.Middlescroll.Value ? 472f + lane * 112f : 832f + lane * 112f;
             float tt = Mathf.Clamp01(Swap.Value(Now));
-            float x = player ? Mathf.Lerp(middleX, playerX, tt) : Mathf.Lerp(playerX, middleX, tt);
+            float x = player ? Mathf.Lerp(playerX, enemyX, tt) : Mathf.Lerp(enemyX, playerX, tt);
             if (SwayAmount > 0.001f)
                 x += Mathf.Sin(Now / 1000f * Mathf.PI * 2f * SwaySpeed + lane * 0.8f + (player ? 0 : 2)) * SwayAmount * 70f;
             return x;
@@ -336,9 +336,9 @@ namespace RapBattle
         {
             if (!player && RapBattlePlugin.Middlescroll.Value) return;   // opponent's notes hide
 
-            float up = DownAmount();
-            float strumY = Mathf.Lerp(100, 620, up);
-            float sign = Mathf.Lerp(1f, -1f, up);
+            float down = DownAmount();
+            float strumY = Mathf.Lerp(100, 620, down);
+            float sign = Mathf.Lerp(1f, -1f, down);
             float speed = 0.45f * b.ScrollSpeed;   // px/ms, FNF's song.speed
             for (int lane = 0; lane < 4; lane++)
                 DrawStrum(player, lane, StrumX(player, lane), strumY, alpha);
@@ -477,8 +477,8 @@ namespace RapBattle
 
         private void DrawHealth(float alpha)
         {
-            float up = DownAmount();
-            float barY = up > 0.5f ? 79.2f : 640.8f;
+            float down = DownAmount();
+            float barY = down > 0.5f ? 79.2f : 640.8f;
             float barW = FnfAssets.HealthBar != null ? FnfAssets.HealthBar.width : 601;
             float barH = FnfAssets.HealthBar != null ? FnfAssets.HealthBar.height : 19;
             Rect bar = new Rect(640 - barW * 0.5f, barY - barH * 0.5f, barW, barH);
@@ -492,9 +492,9 @@ namespace RapBattle
 
             float iscale = 1f + 0.2f * iconBop * iconBop;
             int fs = (int)(26 * iscale);
-            bool enemyLow = frac < 0.2f, playerLow = frac > 0.8f;
-            Text(new Rect(boundary - 330, barY - 30, 316, 60), b.EnemyName, fs, new Color(1, playerLow ? .55f : 1, playerLow ? .55f : 1, alpha), TextAnchor.MiddleRight);
-            Text(new Rect(boundary + 14, barY - 30, 200, 60), b.PlayerLabel, fs, new Color(1, enemyLow ? .55f : 1, enemyLow ? .55f : 1, alpha), TextAnchor.MiddleLeft);
+            bool playerLow = frac < 0.2f, enemyLow = frac > 0.8f;
+            Text(new Rect(boundary - 330, barY - 30, 316, 60), b.EnemyName, fs, new Color(1, enemyLow ? .55f : 1, enemyLow ? .55f : 1, alpha), TextAnchor.MiddleRight);
+            Text(new Rect(boundary + 14, barY - 30, 200, 60), b.PlayerLabel, fs, new Color(1, playerLow ? .55f : 1, playerLow ? .55f : 1, alpha), TextAnchor.MiddleLeft);
 
             string full = b.Misses == 0 ? (b.Judged[1] + b.Judged[2] + b.Judged[3] == 0 ? " [SFC]" : " [FC]") : "";
             string txt = "Score: " + b.Score.ToString("N0")

@@ -80,10 +80,10 @@ namespace RapBattle
             // world units per design unit at the focus distance, derived from
             // the vertical fov, so the offset behaves the same regardless of
             // the picked fov
-            float degPerUnit = 2f * d * Mathf.Tan(BaseFov * 0.5f * Mathf.Deg2Rad) / 720f;
+            float worldPerUnit = 2f * d * Mathf.Tan(BaseFov * 0.5f * Mathf.Deg2Rad) / 720f;
             // offsets are measured along the screen's horizontal axis and world up
-            Vector3 screenUp = Vector3.Cross(Vector3.up, -Side).normalized;
-            Vector3 to = PointFor(idx) + screenUp * x * degPerUnit - Vector3.up * y * degPerUnit;
+            Vector3 screenRight = Vector3.Cross(Vector3.up, -Side).normalized;
+            Vector3 to = PointFor(idx) + screenRight * x * worldPerUnit - Vector3.up * y * worldPerUnit;
             string e = (ease ?? "CLASSIC").ToUpperInvariant();
             focusFrom = focusCur;
             distFrom = distCur;
@@ -156,10 +156,9 @@ namespace RapBattle
             attackWeight = Mathf.MoveTowards(attackWeight, AttackShot ? 1f : 0f,
                 dt * (AttackShot ? 4f : 2.5f));
 
-            Vector3 stage = focusCur;
             Vector3 camStage = focusCur + Side * distCur + Vector3.up * distCur * 0.08f;
             camStage = Unblock(focusCur, camStage, 1.2f);
-            Quaternion lookStage = Quaternion.LookRotation(stage - camStage, Vector3.up);
+            Quaternion lookStage = Quaternion.LookRotation(focusCur - camStage, Vector3.up);
 
             Vector3 camAtk;
             Quaternion look;
@@ -308,8 +307,7 @@ namespace RapBattle
                 5f, 45f);
 
             RaycastHit hit;
-            float hGround = EnemyPoint.y;
-            Vector3 enemyOnLine = new Vector3(EnemyPoint.x, hGround, EnemyPoint.z);
+            Vector3 enemyOnLine = EnemyPoint;
             if (Physics.Raycast(enemyOnLine, fwd, out hit, StageDist + 1.5f, envMask, QueryTriggerInteraction.Ignore))
                 StageDist = Mathf.Max(3f, hit.distance - 1.5f);
 
@@ -331,8 +329,7 @@ namespace RapBattle
 
             Fwd = Flat(EnemyPoint - V1Point).normalized;
             if (Fwd.sqrMagnitude < 0.01f) Fwd = -fwd;
-            Vector3 across = Vector3.Cross(Vector3.up, Fwd);
-            Side = -across;
+            Side = -Vector3.Cross(Vector3.up, Fwd);
             Vector3 mid = (EnemyPoint + V1Point) * 0.5f;
             float midDist = MidDistance();
             float sideClear = Clearance(mid, Side, midDist);

@@ -43,7 +43,7 @@ namespace RapBattle
         public float Height;
 
         private Mesh mesh;
-        private float k; // metres per atlas pixel
+        private float metresPerPixel;
         private Vector2 anchor;
         private string anim = "idle";
         private float animStart;
@@ -122,7 +122,7 @@ namespace RapBattle
             float feetXpx = -idle.Offset.x + probe.OffX;
             float feetYpx = -idle.Offset.y + probe.OffY;
             sprite.anchor = new Vector2(feetXpx + probe.W * 0.5f, feetYpx + probe.H);
-            sprite.k = height / Mathf.Max(1f, probe.H);
+            sprite.metresPerPixel = height / Mathf.Max(1f, probe.H);
 
             sprite.mesh.vertices = sprite.verts;
             sprite.mesh.uv = sprite.uvs;
@@ -248,7 +248,7 @@ namespace RapBattle
                 }
             }
 
-            string shown = this.anim;
+            string shown = anim;
             if (flipped)
             {
                 if (shown.StartsWith("singLEFT"))
@@ -276,9 +276,9 @@ namespace RapBattle
             else if (index >= frames.Count)
             {
                 index = frames.Count - 1;
-                if (this.anim == "firstDeath")
+                if (anim == "firstDeath")
                 {
-                    this.anim = "deathLoop";
+                    anim = "deathLoop";
                     animStart = Time.unscaledTime;
                 }
             }
@@ -287,20 +287,20 @@ namespace RapBattle
             float ox = -def.Offset.x + f.OffX;
             float oy = -def.Offset.y + f.OffY;
 
-            float x0 = (ox - anchor.x) * k;
-            float x1 = (ox + f.W - anchor.x) * k;
-            float yTop = (anchor.y - (oy + f.H)) * k;
-            float yBottom = (anchor.y - oy) * k;
+            float x0 = (ox - anchor.x) * metresPerPixel;
+            float x1 = (ox + f.W - anchor.x) * metresPerPixel;
+            float yBottom = (anchor.y - (oy + f.H)) * metresPerPixel;
+            float yTop = (anchor.y - oy) * metresPerPixel;
             if (flipped)
             {
                 x0 = -x0;
                 x1 = -x1;
             }
 
-            verts[0] = new Vector3(x0, yTop, 0f);
-            verts[1] = new Vector3(x1, yTop, 0f);
-            verts[2] = new Vector3(x0, yBottom, 0f);
-            verts[3] = new Vector3(x1, yBottom, 0f);
+            verts[0] = new Vector3(x0, yBottom, 0f);
+            verts[1] = new Vector3(x1, yBottom, 0f);
+            verts[2] = new Vector3(x0, yTop, 0f);
+            verts[3] = new Vector3(x1, yTop, 0f);
             uvs[0] = new Vector2(f.Uv.xMin, f.Uv.yMin);
             uvs[1] = new Vector2(f.Uv.xMax, f.Uv.yMin);
             uvs[2] = new Vector2(f.Uv.xMin, f.Uv.yMax);

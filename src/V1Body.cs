@@ -220,16 +220,15 @@ namespace RapBattle {
             }
             if (raiseArm) {
                 var shoulder = upper.position;
-                var hands = shoulder - up * Height * 0.45f + side * Height * 0.25f - fwd * Height * 0.1f;
+                var pole = shoulder - up * Height * 0.45f + side * Height * 0.25f - fwd * Height * 0.1f;
                 var aim = micRest - (micRest - fore.position).normalized * Height * 0.035f;
-                TwoBoneIK(upper, fore, hand, aim, hands);
+                TwoBoneIK(upper, fore, hand, aim, pole);
                 Mic.transform.position = hand.position + (hand.position - fore.position).normalized * Height * 0.035f;
                 Mic.transform.rotation = Quaternion.FromToRotation(Vector3.up, micPoint);
                 return;
             }
             // Held at the side, along the forearm and tilted upward.
-            var d = hand.position - fore.position;
-            var dir = d.normalized;
+            var dir = (hand.position - fore.position).normalized;
             Mic.transform.position = hand.position + dir * Height * 0.035f;
             Mic.transform.rotation = Quaternion.FromToRotation(Vector3.up, (up * 0.8f + dir * 0.4f).normalized);
         }
