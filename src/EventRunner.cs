@@ -10,7 +10,7 @@ namespace RapBattle
         internal static void Run(RapBattle b, EventData e)
         {
             JToken v = e.Value;
-            float ms = b.StepMs, now = b.SongPos;
+            float stepMs = b.StepMs, now = b.SongPos;
             BattleStage stage = b.Stage;
             BattleHud hud = b.Hud;
             switch (e.Name)
@@ -25,14 +25,14 @@ namespace RapBattle
                         ease = Ease.Combine(Str(v, "ease", "CLASSIC"), Str(v, "easeDir", null));
                     }
                     else ch = (int)SongLibrary.Num(v, 0);
-                    stage.Focus(ch, fx, fy, dur * ms, ease, now);
+                    stage.Focus(ch, fx, fy, dur * stepMs, ease, now);
                     break;
                 }
                 case "ZoomCamera":
                 {
                     float z = Num(v, "zoom", 1), dur = Num(v, "duration", 4);
                     string ease = Ease.Combine(Str(v, "ease", "linear"), Str(v, "easeDir", null));
-                    stage.Zoom(z, dur * ms, ease, now);
+                    stage.Zoom(z, dur * stepMs, ease, now);
                     break;
                 }
                 case "SetCameraBop":
@@ -43,7 +43,7 @@ namespace RapBattle
                 {
                     float s = Num(v, "scroll", 1); bool abs = Bool(v, "absolute", false);
                     float target = abs ? s * RapBattlePlugin.ScrollSpeedMultiplier.Value : b.ChartScrollSpeed * s;
-                    float dur = Num(v, "duration", 4) * ms;
+                    float dur = Num(v, "duration", 4) * stepMs;
                     string ease = Ease.Combine(Str(v, "ease", "linear"), Str(v, "easeDir", null));
                     b.SetScrollSpeed(Mathf.Clamp(target, 0.3f, 6f), ease.ToUpperInvariant() == "INSTANT" ? 0f : dur, Ease.Get(ease));
                     break;
@@ -54,8 +54,8 @@ namespace RapBattle
                     string target = Str(v, "target", "bf").ToLowerInvariant();
                     string anim = Str(v, "anim", "").ToLowerInvariant();
                     Poser p = IsPlayer(target) ? b.V1Poser : (IsEnemy(target) ? b.EnemyPoser : null);
-                    if (p != null) p.Special(now, ms * 6f);
-                    if (IsPlayer(target) && b.Bf != null) b.Bf.Hey(now, ms * 6f);    // BF acts out the explicit "Hey!"
+                    if (p != null) p.Special(now, stepMs * 6f);
+                    if (IsPlayer(target) && b.Bf != null) b.Bf.Hey(now, stepMs * 6f);    // BF acts out the explicit "Hey!"
                     else if (p == null) stage.Bop(0.03f);
                     // Hey!/Cheer -> "HEY!" callout banner.
                     if (anim.Contains("hey") || anim.Contains("cheer"))
@@ -77,7 +77,7 @@ namespace RapBattle
 
                 // Camera
                 case "MFShake":   // intensity/duration(steps)
-                    stage.Shake(Num(v, "intensity", 0.01f), Num(v, "duration", 4) * ms / 1000f);
+                    stage.Shake(Num(v, "intensity", 0.01f), Num(v, "duration", 4) * stepMs / 1000f);
                     break;
                 case "sserafimGuitarVibration":
                     stage.Shake(0.004f, Num(v, "duration", 0.5f));
@@ -90,7 +90,7 @@ namespace RapBattle
                 case "MFFlash":   // color/duration(steps)/strength
                 {
                     Color c = ParseColor(Str(v, "color", "#FFFFFF"), Color.white);
-                    hud.Flash(c, Num(v, "duration", 4) * ms / 1000f, Num(v, "strength", 0.8f));
+                    hud.Flash(c, Num(v, "duration", 4) * stepMs / 1000f, Num(v, "strength", 0.8f));
                     break;
                 }
                 case "sserafimFlash":
@@ -108,15 +108,15 @@ namespace RapBattle
 
                 case "MFGlitch":  // mode ambient/burst
                     if (Str(v, "mode", "burst") == "ambient") hud.Glitch(9999, Num(v, "intensity", 0.3f) * 0.5f);
-                    else hud.Glitch(Num(v, "duration", 4) * ms / 1000f, Num(v, "intensity", 0.6f));
+                    else hud.Glitch(Num(v, "duration", 4) * stepMs / 1000f, Num(v, "intensity", 0.6f));
                     break;
 
                 case "MFInvert":   // mode; "off" does nothing
                 {
                     string m = Str(v, "mode", "pulse");
                     if (m == "off") break;
-                    hud.Flash(new Color(0.4f, 1f, 0.95f), Num(v, "duration", 4) * ms / 1000f, 0.55f);
-                    hud.Glitch(Num(v, "duration", 4) * ms / 1000f, 0.30f);
+                    hud.Flash(new Color(0.4f, 1f, 0.95f), Num(v, "duration", 4) * stepMs / 1000f, 0.55f);
+                    hud.Glitch(Num(v, "duration", 4) * stepMs / 1000f, 0.30f);
                     break;
                 }
 
@@ -124,7 +124,7 @@ namespace RapBattle
                 {
                     string mode = Str(v, "mode", "normal");
                     float amt = mode == "dark" ? 0.60f : mode == "blackout" ? 0.96f : mode == "spotlight" ? 0.82f : mode == "dim" ? 0.35f : 0f;
-                    Darken(hud, amt, Num(v, "duration", 4) * ms, now, Color.black);
+                    Darken(hud, amt, Num(v, "duration", 4) * stepMs, now, Color.black);
                     break;
                 }
                 case "sserafimDark":
@@ -136,17 +136,17 @@ namespace RapBattle
                 case "RemnantsOverlay":
                     hud.DarkColor = Bool(v, "white", false) ? Color.white : Color.black;
                     hud.Dark.Set(Mathf.Clamp01(Num(v, "startOpacity", 1)));
-                    hud.Dark.To(Mathf.Clamp01(Num(v, "endOpacity", 0)), now, Num(v, "duration", 16) * ms, Ease.Get(Ease.Combine(Str(v, "ease", "linear"), Str(v, "easeDir", null))));
+                    hud.Dark.To(Mathf.Clamp01(Num(v, "endOpacity", 0)), now, Num(v, "duration", 16) * stepMs, Ease.Get(Ease.Combine(Str(v, "ease", "linear"), Str(v, "easeDir", null))));
                     break;
                 case "blackIn":
                 case "cutsceneVideoOut":
                     hud.DarkColor = Color.black;
                     hud.Dark.Set(1f);
-                    hud.Dark.To(0f, now, ms * 8f, Ease.Get("quadOut"));
+                    hud.Dark.To(0f, now, stepMs * 8f, Ease.Get("quadOut"));
                     break;
                 case "fadeStart":
                 case "cutsceneVideo":
-                    Darken(hud, 0.85f, ms * 8f, now, Color.black);
+                    Darken(hud, 0.85f, stepMs * 8f, now, Color.black);
                     break;
 
                 case "sserafimPulseLights":   // colors -> a per-hit RGB strip the spectrum/bottom rows cycle
@@ -173,12 +173,12 @@ namespace RapBattle
                 // Effects
                 case "MFHud":   // duration/alpha
                 {
-                    float ms2 = Num(v, "duration", 4) * ms, a = Mathf.Clamp01(Num(v, "alpha", 1));
-                    if (ms2 <= 10) hud.HudAlpha.Set(a); else hud.HudAlpha.To(a, now, ms2, Ease.Get("quadInOut"));
+                    float durationMs = Num(v, "duration", 4) * stepMs, a = Mathf.Clamp01(Num(v, "alpha", 1));
+                    if (durationMs <= 10) hud.HudAlpha.Set(a); else hud.HudAlpha.To(a, now, durationMs, Ease.Get("quadInOut"));
                     break;
                 }
                 case "MFLyrics":   // text/color/duration(steps)/style
-                    hud.Lyrics(Str(v, "text", ""), ParseColor(Str(v, "color", "#FFFFFF"), Color.white), Num(v, "duration", 16) * ms / 1000f, Str(v, "style", "normal") == "glitch");
+                    hud.Lyrics(Str(v, "text", ""), ParseColor(Str(v, "color", "#FFFFFF"), Color.white), Num(v, "duration", 16) * stepMs / 1000f, Str(v, "style", "normal") == "glitch");
                     break;
                 case "MFStrumFX":   // mode off/wave/hurt/wiggle
                 {
@@ -189,14 +189,12 @@ namespace RapBattle
                 }
                 case "MFStrumSwap":   // toggles; eases over `duration` steps
                 {
-                    var sw = hud.Swap; float t1 = hud.Swap.Target > 0.5f ? 0f : 1f;
-                    sw.To(t1, now, Num(v, "duration", 8) * ms, Ease.Get("quadInOut"));
+                    hud.Swap.To(hud.Swap.Target > 0.5f ? 0f : 1f, now, Num(v, "duration", 8) * stepMs, Ease.Get("quadInOut"));
                     break;
                 }
                 case "MFScrollFlip":   // toggles; eases over `duration` steps
                 {
-                    var fl = hud.Flip; float t2 = hud.Flip.Target > 0.5f ? 0f : 1f;
-                    fl.To(t2, now, Num(v, "duration", 4) * ms, Ease.Get("quadInOut"));
+                    hud.Flip.To(hud.Flip.Target > 0.5f ? 0f : 1f, now, Num(v, "duration", 4) * stepMs, Ease.Get("quadInOut"));
                     break;
                 }
 
@@ -211,7 +209,7 @@ namespace RapBattle
                     b.SetDrain(2f * Num(v, "amount", 0) / 100f, Num(v, "floor", 15) / 100f);
                     break;
                 case "HP Gremlin":
-                    b.Gremlin(0.35f, UnityEngine.Mathf.Max(0.5f, SongLibrary.Num(Get(v, "value2"), 1.5f)));
+                    b.Gremlin(0.35f, Mathf.Max(0.5f, SongLibrary.Num(Get(v, "value2"), 1.5f)));
                     hud.Banner("HP GREMLIN!", new Color(0.6f, 1f, 0.4f), 1.2f);
                     break;
                 case "MFCharAlpha":   // alpha < 0.5 = step out, else back

@@ -392,8 +392,8 @@ namespace RapBattle
             {
                 playTime += dt;
                 var a = Anim;
-                float tm = slot == 0 || a.Loop
-                    ? Mathf.Repeat(playTime, Mathf.Max(0.3f, a.Length + (slot == 0 ? 0.2f : 0f)))
+                float tm = slot == SlotRest || a.Loop
+                    ? Mathf.Repeat(playTime, Mathf.Max(0.3f, a.Length + (slot == SlotRest ? 0.2f : 0f)))
                     : Mathf.Repeat(playTime, a.Length + 0.6f);
                 rig.ApplyAnim(a, tm);
                 heldHand = a.MicArm;
@@ -649,21 +649,14 @@ namespace RapBattle
                     if (rig.Bones[i] == null || PoseRig.IsMicBone(rig.Paths[i])) continue;
                     var n = rig.Bones[i].name.ToLowerInvariant();
                     if (!n.Contains(w) || IsFinger(n) || n.Contains("fore") || n.Contains("lower")) continue;
-                    if (left && !IsSide(n, true)) continue;
-                    if (right && !IsSide(n, false)) continue;
-                    if (!left && !right && (IsSide(n, true) || IsSide(n, false))) continue;
+                    if (left && !BodyParts.IsSide(n, true)) continue;
+                    if (right && !BodyParts.IsSide(n, false)) continue;
+                    if (!left && !right && (BodyParts.IsSide(n, true) || BodyParts.IsSide(n, false))) continue;
                     bool used = false;
                     foreach (var x in parts) if (x.Value == i) used = true;
                     if (!used) { parts.Add(new KeyValuePair<string, int>(label, i)); return; }
                 }
             }
-        }
-
-        private static bool IsSide(string n, bool left)
-        {
-            var c = left ? "l" : "r";
-            return n.EndsWith("." + c) || n.EndsWith("_" + c) || n.EndsWith(" " + c) || n.StartsWith(c + "_") || n.StartsWith(c + ".")
-                || n.Contains(left ? "left" : "right") || n.Contains("." + c + ".") || n.Contains("_" + c + "_");
         }
 
         private void PickBone(float s)
@@ -773,9 +766,9 @@ namespace RapBattle
             if (GUILayout.Button("V1")) { Unload(); picking = !LoadV1(); }
             if (aimedAtOpen != null && !aimedAtOpen.dead)
             {
-                string an = null;
-                try { an = aimedAtOpen.FullName; } catch (Exception) { }
-                if (GUILayout.Button((string.IsNullOrEmpty(an) ? EnemyDummy.Nice(aimedAtOpen.enemyType) : an) + " (the one you aimed at)"))
+                string fullName = null;
+                try { fullName = aimedAtOpen.FullName; } catch (Exception) { }
+                if (GUILayout.Button((string.IsNullOrEmpty(fullName) ? EnemyDummy.Nice(aimedAtOpen.enemyType) : fullName) + " (the one you aimed at)"))
                 { Unload(); LoadEnemy(aimedAtOpen, camPos); picking = false; }
             }
             GUILayout.Space(6);
@@ -784,14 +777,14 @@ namespace RapBattle
             pickSearch = GUILayout.TextField(pickSearch ?? "");
             GUILayout.EndHorizontal();
             pickScroll = GUILayout.BeginScrollView(pickScroll, GUILayout.Height(Mathf.Max(200f, panelRect.height - 260f)));
-            var pr = (pickSearch ?? "").Trim().ToLowerInvariant();
+            var filter = (pickSearch ?? "").Trim().ToLowerInvariant();
             foreach (var t in EnemyDummy.AvailableTypes())
             {
-                var nm = EnemyDummy.Nice(t);
-                if (pr.Length > 0 && !nm.ToLowerInvariant().Contains(pr)) continue;
+                var niceName = EnemyDummy.Nice(t);
+                if (filter.Length > 0 && !niceName.ToLowerInvariant().Contains(filter)) continue;
                 bool has;
                 if (!hasPoses.TryGetValue(t, out has)) hasPoses[t] = has = PoseSet.HasFile(t.ToString());
-                if (GUILayout.Button(nm + (has ? "   *" : "")))
+                if (GUILayout.Button(niceName + (has ? "   *" : "")))
                 { Unload(); picking = !LoadDummy(t); }
             }
             GUILayout.EndScrollView();
@@ -869,8 +862,8 @@ namespace RapBattle
 
             GUILayout.Space(8);
             GUILayout.Label("CHARACTER", header);
-            float fc = ValueRow("facing", "Facing turn", set.FacingYaw, 15f, 180f, "0");
-            if (fc != set.FacingYaw) { Edit(); set.FacingYaw = fc; }
+            float facing = ValueRow("facing", "Facing turn", set.FacingYaw, 15f, 180f, "0");
+            if (facing != set.FacingYaw) { Edit(); set.FacingYaw = facing; }
             if (v1 != null)
             {
                 bool left = GUILayout.Toggle(set.MicLeftHand, " Hold the mic in the left hand");
@@ -960,13 +953,13 @@ namespace RapBattle
             if (!any) { if (srcKind == FromOwn) GUILayout.Label("That slot is empty.", small); return; }
 
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Add as keyframes")) Use(USE_ADD);
-            if (GUILayout.Button("Replace " + PoseSet.SlotNames[slot])) Use(USE_REPLACE);
+            if (GUILayout.Button("Add as keyframes")) Use(UseAdd);
+            if (GUILayout.Button("Replace " + PoseSet.SlotNames[slot])) Use(UseReplace);
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button("Layer onto this keyframe")) Use(USE_LAYER);
+            if (GUILayout.Button("Layer onto this keyframe")) Use(UseLayer);
             GUI.enabled = boneIndex >= 0 && boneIndex < rig.Bones.Count;
-            if (GUILayout.Button(GUI.enabled ? "Put on " + rig.Bones[boneIndex].name + " + below" : "Put on a part (pick a bone)")) Use(USE_PART);
+            if (GUILayout.Button(GUI.enabled ? "Put on " + rig.Bones[boneIndex].name + " + below" : "Put on a part (pick a bone)")) Use(UsePart);
             GUI.enabled = true;
             GUILayout.EndHorizontal();
             GUILayout.Label("Add: plays it after what's there.  Replace: swaps the whole animation.  Layer: adds its bone turns on top of this keyframe.  Put on: copies its pose onto the selected bone and everything below it - pick an arm to take only the arm.", wrap);
@@ -997,7 +990,7 @@ namespace RapBattle
             }
             // A game clip becomes five keyframes sampled from its start to its end.
             var c = rig.Clips[Mathf.Clamp(srcClip, 0, rig.Clips.Count - 1)];
-            var clipA = new PoseAnim();
+            var clipAnim = new PoseAnim();
             float length = Mathf.Clamp(c.length, 0.2f, 3f);
             for (int k = 0; k <= 4; k++)
             {
@@ -1005,12 +998,12 @@ namespace RapBattle
                 f.BaseClip = c.name;
                 f.BaseTime = k / 4f;
                 f.Time = length * k / 4f;
-                clipA.Frames.Add(f);
+                clipAnim.Frames.Add(f);
             }
-            return clipA;
+            return clipAnim;
         }
 
-        private const int USE_ADD = 0, USE_REPLACE = 1, USE_LAYER = 2, USE_PART = 3;
+        private const int UseAdd = 0, UseReplace = 1, UseLayer = 2, UsePart = 3;
 
         private void Use(int how)
         {
@@ -1019,7 +1012,7 @@ namespace RapBattle
             catch (Exception ex) { Info("Couldn't get that animation: " + ex.Message); return; }
             if (src == null || src.Frames.Count == 0) { Info("Nothing there to use."); return; }
             Edit();
-            if (how == USE_REPLACE)
+            if (how == UseReplace)
             {
                 src.Enabled = true;
                 set.Anims[PoseSet.Slots[slot]] = src;
@@ -1027,7 +1020,7 @@ namespace RapBattle
                 Info("Replaced " + PoseSet.SlotNames[slot]);
                 return;
             }
-            if (how == USE_ADD)
+            if (how == UseAdd)
             {
                 var anim = Anim;
                 if (anim == null) { anim = set.GetOrCreate(PoseSet.Slots[slot]); anim.Frames.Clear(); anim.Enabled = true; anim.Loop = slot == SlotRest; }
@@ -1049,7 +1042,7 @@ namespace RapBattle
             EnsureAnim();
             var cur = Frame;
             if (cur == null) return;
-            if (how == USE_LAYER) { Layer(cur, src.Frames[0]); return; }
+            if (how == UseLayer) { Layer(cur, src.Frames[0]); return; }
             PutOnPart(cur, src.Frames[0]);
         }
 
@@ -1151,13 +1144,13 @@ namespace RapBattle
 
         private void Send(PoseAnim anim, string key, bool move)
         {
-            string slot_ = PoseSet.SlotNames[dstSlot];
+            string slotName = PoseSet.SlotNames[dstSlot];
             if (key == set.Character)
             {
                 Edit();
                 set.Anims[PoseSet.Slots[dstSlot]] = anim.Clone();
                 if (move) { set.Anims.Remove(PoseSet.Slots[slot]); slot = dstSlot; frameIndex = 0; }
-                Info((move ? "Moved" : "Copied") + " to " + slot_);
+                Info((move ? "Moved" : "Copied") + " to " + slotName);
                 return;
             }
             PoseAnim fitted;
@@ -1169,7 +1162,7 @@ namespace RapBattle
             hasPoses.Clear();
             srcChars = null;
             if (move) { Edit(); set.Anims.Remove(PoseSet.Slots[slot]); frameIndex = 0; }
-            Info((move ? "Moved" : "Copied") + " to " + RigInfo.Nice(key) + "'s " + slot_ + " (saved)");
+            Info((move ? "Moved" : "Copied") + " to " + RigInfo.Nice(key) + "'s " + slotName + " (saved)");
         }
 
         private void AnimControls(PoseAnim anim)
@@ -1306,18 +1299,18 @@ namespace RapBattle
                     ValueRow("by", "Rotate Y", v.y, 5f, 180f, "0"),
                     ValueRow("bz", "Rotate Z", v.z, 5f, 180f, "0"));
                 f.Moves.TryGetValue(path, out mv);
-                var mvN = mv;
+                var newMove = mv;
                 if (PoseRig.IsMicBone(path) || showAdvanced || mv != Vector3.zero)
-                    mvN = new Vector3(
+                    newMove = new Vector3(
                         ValueRow("mx", "Move right", mv.x, 0.01f, 0.2f, "0.000"),
                         ValueRow("my", "Move up", mv.y, 0.01f, 0.2f, "0.000"),
                         ValueRow("mz", "Move fwd", mv.z, 0.01f, 0.2f, "0.000"));
                 GUILayout.BeginHorizontal();
-                if (GUILayout.Button("Reset bone")) { r = Vector3.zero; mvN = Vector3.zero; }
-                if (GUILayout.Button("Reset every bone")) { Edit(); f.Bones.Clear(); f.Moves.Clear(); r = mvN = Vector3.zero; v = mv = Vector3.one; }
+                if (GUILayout.Button("Reset bone")) { r = Vector3.zero; newMove = Vector3.zero; }
+                if (GUILayout.Button("Reset every bone")) { Edit(); f.Bones.Clear(); f.Moves.Clear(); r = newMove = Vector3.zero; v = mv = Vector3.one; }
                 GUILayout.EndHorizontal();
                 if (r != v) { Edit(); SetBone(f, path, r); }
-                if (mvN != mv) { Edit(); SetMove(f, path, mvN); }
+                if (newMove != mv) { Edit(); SetMove(f, path, newMove); }
             }
             else GUILayout.Label("Pick a bone: click a dot on the model, use QUICK PICK, or the list.", wrap);
 

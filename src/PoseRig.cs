@@ -38,7 +38,7 @@ namespace RapBattle
         public float FacingYaw;
 
         readonly Vector3[] restPos;
-        readonly Quaternion[] restRot0;
+        readonly Quaternion[] restRot;
         readonly Vector3 rootPos, rootScale;
         readonly Vector3 animPos, animScale;
         readonly Quaternion rootRot, animRot;
@@ -89,7 +89,6 @@ namespace RapBattle
 
             // Bones are whatever the skinned meshes use, plus their parents up to the skeleton's
             // root. A rig with no skinned mesh falls back to everything down to a depth of 14.
-            var boneRoot = skel;
             var skinned = new HashSet<Transform>();
             foreach (var smr in skel.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
@@ -97,13 +96,13 @@ namespace RapBattle
                     for (var t = b; t != null && t != skel && skinned.Add(t); t = t.parent) { }
             }
 
-            Walk(skel, boneRoot, "", 0, skinned);
+            Walk(skel, skel, "", 0, skinned);
 
             // A mic outside the body's hierarchy still gets bones at "@mic/...".
             if (extra != null) AddExtra(extra, "@mic/" + extra.name, 0);
 
             restPos = new Vector3[Bones.Count];
-            restRot0 = new Quaternion[Bones.Count];
+            restRot = new Quaternion[Bones.Count];
             bufA = new Quaternion[Bones.Count];
             bufB = new Quaternion[Bones.Count];
             posA = new Vector3[Bones.Count];
@@ -111,7 +110,7 @@ namespace RapBattle
             for (var i = 0; i < Bones.Count; i++)
             {
                 restPos[i] = Bones[i].localPosition;
-                restRot0[i] = Bones[i].localRotation;
+                restRot[i] = Bones[i].localRotation;
             }
         }
 
@@ -152,7 +151,7 @@ namespace RapBattle
         public static bool IsMicBone(string path) =>
             path.StartsWith(MicPrefix + "/", StringComparison.Ordinal);
 
-        public Quaternion RestRot(int i) => restRot0[i];
+        public Quaternion RestRot(int i) => restRot[i];
 
         public int IndexOf(string path) => pathIndex.TryGetValue(path, out var i) ? i : -1;
 
@@ -204,7 +203,7 @@ namespace RapBattle
                 if (Bones[i] != null)
                 {
                     Bones[i].localPosition = restPos[i];
-                    Bones[i].localRotation = restRot0[i];
+                    Bones[i].localRotation = restRot[i];
                 }
         }
 
@@ -375,9 +374,9 @@ namespace RapBattle
                 var l = pairs[i]; var r = pairs[i + 1];
                 if (n.EndsWith(l)) return n.Substring(0, n.Length - l.Length) + r;
                 if (n.EndsWith(r)) return n.Substring(0, n.Length - r.Length) + l;
-                var ix = n.IndexOf(l + ".", StringComparison.Ordinal);
+                var il = n.IndexOf(l + ".", StringComparison.Ordinal);
                 var ir = n.IndexOf(r + ".", StringComparison.Ordinal);
-                if (ix >= 0) return n.Substring(0, ix) + r + n.Substring(ix + l.Length);
+                if (il >= 0) return n.Substring(0, il) + r + n.Substring(il + l.Length);
                 if (ir >= 0) return n.Substring(0, ir) + l + n.Substring(ir + r.Length);
                 if (l == "Left" || l == "left")
                 {
