@@ -12,7 +12,7 @@ namespace RapBattle
 
         internal static void Build()
         {
-            PluginConfigurator cfg = PluginConfigurator.Create("FUNKIN' IS FUEL", "funkinisfuel.ultrakill");
+            PluginConfigurator cfg = PluginConfigurator.Create("FUNKIN' IS FUEL", RapBattlePlugin.Guid);
             ConfigPanel panel = cfg.rootPanel;
 
             new ConfigHeader(panel, "Mic", 24);
