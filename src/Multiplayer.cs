@@ -352,7 +352,7 @@ namespace RapBattle
         public string EnemyKey = "";
         public int EnemyType = -1;
         public bool Boss;
-        public float BossK;
+        public float BossIntensity;
         public Vector3 EnemyPos;
         public Quaternion EnemyRot = Quaternion.identity;
         public Vector3 PlayerPos;
@@ -402,7 +402,7 @@ namespace RapBattle
             {
                 From = from, PlayerName = name ?? "", LastHeard = Time.unscaledTime,
                 Id = r.ReadInt32(), Scene = r.ReadString(), EnemyType = r.ReadInt32(), EnemyName = r.ReadString(), EnemyKey = r.ReadString(),
-                Boss = r.ReadBoolean(), BossK = r.ReadSingle(), EnemyPos = NetIO.ReadVector(r), EnemyRot = NetIO.ReadQuaternion(r), PlayerPos = NetIO.ReadVector(r),
+                Boss = r.ReadBoolean(), BossIntensity = r.ReadSingle(), EnemyPos = NetIO.ReadVector(r), EnemyRot = NetIO.ReadQuaternion(r), PlayerPos = NetIO.ReadVector(r),
                 Layout = StageLayout.Read(r), V1Poses = r.ReadString(), EnemyPoses = r.ReadString(),
             };
         }

@@ -88,7 +88,7 @@ namespace RapBattle
 
         // Boss battles are more intense: faster, more attacks, more bopping.
         bool boss;
-        float bossK;                                      // 0..1 - how intense the boss effects are
+        float bossIntensity;                              // 0..1 - how intense the boss effects are
         internal BattleHud Hud;
 
         // --- Main game state ---
@@ -171,7 +171,7 @@ namespace RapBattle
                                    Poser.KeyFor(eid), false, null, null);
             Stage = new BattleStage(eid, nm, freeze.Cam, enemyPoser);
             boss = eid.isBoss && RapBattlePlugin.BossIntensity.Value > 0.01f;
-            bossK = boss ? RapBattlePlugin.BossIntensity.Value : 0f;
+            bossIntensity = boss ? RapBattlePlugin.BossIntensity.Value : 0f;
             SetupCast(null);
             for (int i = 0; i < 8; i++) keys[i] = RapBattlePlugin.LaneKeys[i].Value;
             PunchKey = KeyInput.PunchName();
@@ -196,10 +196,10 @@ namespace RapBattle
             bf = Stage.Bf;
             if (boss)
             {
-                enemyPoser.LeanScale *= 1f + 0.4f * bossK;
+                enemyPoser.LeanScale *= 1f + 0.4f * bossIntensity;
                 bopRate = 1;
-                bopIntensity = 1f + 0.3f * bossK;
-                RapBattlePlugin.Log.LogInfo("Boss battle (intensity " + bossK.ToString("0.0") + ").");
+                bopIntensity = 1f + 0.3f * bossIntensity;
+                RapBattlePlugin.Log.LogInfo("Boss battle (intensity " + bossIntensity.ToString("0.0") + ").");
             }
 
             if (RapBattlePlugin.CrowdDance.Value)
@@ -387,7 +387,7 @@ namespace RapBattle
                 else enemyNotes.Add(n);
             }
             scrollBase = remote != null ? remote.ScrollBase
-                : Chart.ScrollSpeed * RapBattlePlugin.ScrollSpeedMultiplier.Value * (1f + 0.1f * bossK);
+                : Chart.ScrollSpeed * RapBattlePlugin.ScrollSpeedMultiplier.Value * (1f + 0.1f * bossIntensity);
             ScrollSpeed = scrollBase;
             // Speed changes glide instead of snapping.
             scrollTween = new FloatTween(ScrollSpeed);
@@ -663,7 +663,7 @@ namespace RapBattle
                 n.Hit = true;
                 enemyPoser.Sing(n.Lane, SongPos, n.Length, Step);
                 // A boss's notes shake the ground.
-                if (boss) Stage.Shake(0.0025f * bossK, MissPenalty);
+                if (boss) Stage.Shake(0.0025f * bossIntensity, MissPenalty);
                 Hud.EnemyHit(n);
                 SetVolume(oppVox, 1f);
                 if (remote == null)
@@ -675,7 +675,7 @@ namespace RapBattle
 
                     // During a boss the fight grinds you down slowly, stopping at 25%.
                     if (boss && Health > 0.25f)
-                        Health = Mathf.Max(0.25f, Health - 0.008f * bossK);
+                        Health = Mathf.Max(0.25f, Health - 0.008f * bossIntensity);
                 }
             }
         }
@@ -890,7 +890,7 @@ namespace RapBattle
 
             // Extra orbs between notes, so the punch/dodge keys get used outside of the main strumline.
             // A boss throws more, sometimes in bursts.
-            float rate = RapBattlePlugin.AttacksPerMinute.Value * (1f + 1.5f * bossK);
+            float rate = RapBattlePlugin.AttacksPerMinute.Value * (1f + 1.5f * bossIntensity);
             if (rate > 0f)
             {
                 float endBeat = c.BeatAt(Mathf.Min(Chart.LastNoteTime, songLength)) - 6f;
@@ -901,7 +901,7 @@ namespace RapBattle
                     float t = b + 2f + rng.Next(2);
                     planned.Add(NewAttack(rng.Next(2) == 0, c.MsAtBeat(t - 2f), c.MsAtBeat(t)));
                     // Some of a boss's come in a rapid burst.
-                    if (boss && rng.NextDouble() < 0.4 * bossK)
+                    if (boss && rng.NextDouble() < 0.4 * bossIntensity)
                     {
                         int extra = 1 + rng.Next(2);
                         for (int i = 1; i <= extra; i++)
@@ -934,7 +934,7 @@ namespace RapBattle
         void UpdateAttacks()
         {
             // A boss gives less time to react.
-            float window = RapBattlePlugin.AttackWindowMs.Value * (1f - HoldBonusPerSecond * bossK);
+            float window = RapBattlePlugin.AttackWindowMs.Value * (1f - HoldBonusPerSecond * bossIntensity);
             bool punch = KeyInput.PunchPressed();
             bool dodge = KeyInput.DodgePressed();
 
@@ -1081,7 +1081,7 @@ namespace RapBattle
             ShowAttackResult(a, success, parried);
             if (a.Parried) { Health += RapBattlePlugin.ParryHeal.Value; score += 500f; }
             else if (success) score += 250f;
-            else { Health -= RapBattlePlugin.AttackDamage.Value * (1f + 0.25f * bossK); Combo = 0; }
+            else { Health -= RapBattlePlugin.AttackDamage.Value * (1f + 0.25f * bossIntensity); Combo = 0; }
             ShareAttack(a);
         }
 
@@ -1366,7 +1366,7 @@ namespace RapBattle
             w.Write((int)eid.enemyType);
             w.Write(EnemyName);
             w.Write(Poser.KeyFor(eid));
-            w.Write(boss); w.Write(bossK);
+            w.Write(boss); w.Write(bossIntensity);
             NetIO.Write(w, eid.transform.position);
             NetIO.Write(w, eid.transform.rotation);
             NetIO.Write(w, nm.transform.position);
@@ -1558,7 +1558,7 @@ namespace RapBattle
 
             Stage = new BattleStage(rb.Layout, freeze.Cam);
             boss = rb.Boss;
-            bossK = rb.BossK;
+            bossIntensity = rb.BossIntensity;
             SetupCast(RemotePoses("V1", rb.V1Poses));
             StartCoroutine(RemoteLoadRoutine());
         }
