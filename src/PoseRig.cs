@@ -96,7 +96,7 @@ namespace RapBattle
                     for (var t = b; t != null && t != skel && skinned.Add(t); t = t.parent) { }
             }
 
-            Walk(skel, skel, "", 0, skinned);
+            Walk(skel, "", 0, skinned);
 
             // A mic outside the body's hierarchy still gets bones at "@mic/...".
             if (extra != null) AddExtra(extra, "@mic/" + extra.name, 0);
@@ -114,7 +114,7 @@ namespace RapBattle
             }
         }
 
-        void Walk(Transform t, Transform boneRoot, string path, int depth, HashSet<Transform> skinned)
+        void Walk(Transform t, string path, int depth, HashSet<Transform> skinned)
         {
             foreach (Transform c in t)
             {
@@ -130,7 +130,7 @@ namespace RapBattle
                     Paths.Add(p);
                     Depths.Add(depth);
                 }
-                if (keep || skinned.Count == 0) Walk(c, boneRoot, p, depth + 1, skinned);
+                if (keep || skinned.Count == 0) Walk(c, p, depth + 1, skinned);
             }
         }
 
