@@ -115,7 +115,7 @@ namespace RapBattle
             float down = DownAmount();
             float strums = Mathf.Lerp(100, 620, down);
             float ratingY = strums + Mathf.Lerp(75, -75, down);
-            float fieldX = RapBattlePlugin.Middlescroll.Value ? 300 : 640;
+            float fieldX = RapBattlePlugin.Middlescroll.Value ? 640 : 1000;
             at = new Vector2(fieldX, ratingY);
             scale = 0.5f;
             return true;

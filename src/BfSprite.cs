@@ -61,6 +61,8 @@ namespace RapBattle
                 return atlas != null;
             }
             triedFolder = SongLibrary.FunkinFolder;
+            if (atlas != null) UnityEngine.Object.Destroy(atlas.Texture);
+            if (material != null) UnityEngine.Object.Destroy(material);
 
             string dir = Path.Combine(Path.Combine(Path.Combine(Path.Combine(SongLibrary.FunkinFolder, "assets"), "shared"), "images"), "characters");
             atlas = Atlas.Load(Path.Combine(dir, "BOYFRIEND.png"), Path.Combine(dir, "BOYFRIEND.xml"));

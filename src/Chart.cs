@@ -148,7 +148,7 @@ namespace RapBattle
                 int player = 0;
                 foreach (JToken n in (JArray)p.Value)
                 {
-                    int d = (int)SongLibrary.Num(n["d"], 0f) % 8;
+                    int d = ((int)SongLibrary.Num(n["d"], 0f) % 8 + 8) % 8;
                     if (d < 4)
                     {
                         player++;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -56,6 +57,11 @@ namespace RapBattle
             string folder = SongLibrary.FunkinFolder;
             if (loadedFrom == folder) return;
             loadedFrom = folder;
+            // The last folder's textures are never unloaded on their own.
+            var old = new List<Texture2D> { Holds, HealthBar, Combo };
+            foreach (Atlas a in new[] { Notes, Strums, Splashes }) if (a != null) old.Add(a.Texture);
+            old.AddRange(Ratings); old.AddRange(Digits); old.AddRange(Countdown);
+            foreach (Texture2D t in old) if (t != null) UnityEngine.Object.Destroy(t);
 
             string shared = Path.Combine(Path.Combine(folder, "assets"), "shared");
             string images = Path.Combine(shared, "images");

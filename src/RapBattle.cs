@@ -334,9 +334,9 @@ namespace RapBattle
 
                 AudioClip instClip = null;
                 List<AudioClip> pv = new List<AudioClip>(), ov = new List<AudioClip>();
-                yield return FnfAssets.LoadClip(pick.InstPath, true, c => instClip = c);
-                foreach (string p in pick.PlayerVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) pv.Add(c); });
-                foreach (string p in pick.OpponentVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) ov.Add(c); });
+                yield return FnfAssets.LoadClip(pick.InstPath, true, c => { instClip = c; clips.Add(c); });
+                foreach (string p in pick.PlayerVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) { pv.Add(c); clips.Add(c); } });
+                foreach (string p in pick.OpponentVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) { ov.Add(c); clips.Add(c); } });
 
                 while (!parsedDone) yield return null;
 
@@ -1662,11 +1662,11 @@ namespace RapBattle
             if (sharedSong != null)
             {
                 Status = "Loading \"" + remote.SongName + "\"...";
-                yield return FnfAssets.LoadClip(sharedSong.InstPath, true, c => instClip = c);
+                yield return FnfAssets.LoadClip(sharedSong.InstPath, true, c => { instClip = c; clips.Add(c); });
                 if (instClip != null)
                 {
-                    foreach (string p in sharedSong.PlayerVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) pv.Add(c); });
-                    foreach (string p in sharedSong.OpponentVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) ov.Add(c); });
+                    foreach (string p in sharedSong.PlayerVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) { pv.Add(c); clips.Add(c); } });
+                    foreach (string p in sharedSong.OpponentVoices) yield return FnfAssets.LoadClip(p, true, c => { if (c != null) { ov.Add(c); clips.Add(c); } });
                 }
             }
 

@@ -11,6 +11,7 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
+        internal AudioClip() { Resources.assets.Add(this); }   // loaded clips are assets Resources can list
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public int samples { get; internal set; }
         public int frequency { get; internal set; }

@@ -52,5 +52,29 @@ namespace RapBattle.Tests
             Assert.Equal(9f, inst.length, 2);
             UnityEngine.Object.DestroyImmediate(runner.gameObject);
         }
+
+        [Fact]
+        public void ArtFromAnotherFolderLetsGoOfTheLastFoldersArt()
+        {
+            SongTests.Rescan(() => RapBattlePlugin.FunkinPath.Value = Data);
+            FnfAssets.EnsureTextures();
+            BfSprite bf = BfSprite.Create(Vector3.zero, 2f);
+            Texture2D notes = FnfAssets.Notes.Texture, sick = FnfAssets.Ratings[0];
+            Material bfMaterial = bf.Go.GetComponent<MeshRenderer>().sharedMaterial;
+            Texture bfSheet = bfMaterial.mainTexture;
+            bf.Destroy();
+            try
+            {
+                SongTests.Rescan(() => RapBattlePlugin.FunkinPath.Value = Path.Combine(Data, "."));
+                FnfAssets.EnsureTextures();
+                bf = BfSprite.Create(Vector3.zero, 2f);
+                bf.Destroy();
+                Host.Step(1f / 60f);
+                Assert.True(FnfAssets.Notes.Texture != null && FnfAssets.Ratings[0] != null);
+                Assert.True(notes == null && sick == null, "the note and rating textures stay loaded");
+                Assert.True(bfMaterial == null && bfSheet == null, "Boyfriend's sheet stays loaded");
+            }
+            finally { SongTests.Rescan(() => RapBattlePlugin.FunkinPath.Value = Data); }
+        }
     }
 }

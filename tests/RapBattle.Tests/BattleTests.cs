@@ -37,6 +37,23 @@ namespace RapBattle.Tests
         }
 
         [Fact]
+        public void ABattleEndedWhileItsSongLoadsLetsGoOfTheAudio()
+        {
+            Game.NewLevel();
+            AudioClip[] before = Resources.FindObjectsOfTypeAll<AudioClip>();
+            SongLibrary.Queued = SongLibrary.All().Single(s => s.Id == "warmup" && s.Variation == "");
+            Game.Key(KeyCode.M);
+            Func<bool> instLoaded = () => Resources.FindObjectsOfTypeAll<AudioClip>().Except(before).Any(c => c.name == "Inst");
+            Assert.True(Game.Until(instLoaded, 2f));
+            Assert.Null(RapBattle.Active.Chart);                     // the voices are still loading
+            NewMovement.Instance.GetHurt(100, false);
+            Host.Step(Game.Frame);
+            Host.Step(Game.Frame);
+            Assert.Null(RapBattle.Active);
+            Assert.False(instLoaded());
+        }
+
+        [Fact]
         public void RatingsByTimingChangeHealthScoreAndCombo()
         {
             Game.NewLevel();

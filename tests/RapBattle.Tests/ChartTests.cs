@@ -45,14 +45,18 @@ namespace RapBattle.Tests
         public void RefusesAChartWithoutEnoughPlayerNotes()
         {
             string path = Path.Combine(Path.GetTempPath(), "funkin-short-" + Guid.NewGuid() + ".json");
-            File.WriteAllText(path, "{\"notes\":{\"hard\":[" + string.Join(",", Enumerable.Range(0, 15).Select(i => "{\"t\":" + i * 100 + ",\"d\":" + (i % 4) + "}"))
-                + ",{\"t\":50,\"d\":5}]}}");
-            try
+            // The sixteenth note is the opponent's: lane 5, or -1, which wraps to 7.
+            foreach (int opponent in new[] { 5, -1 })
             {
-                Assert.Null(ChartLoader.Load(Song(path), "hard", new Random(1), out string error));
-                Assert.Equal("no difficulty with enough player notes", error);
+                File.WriteAllText(path, "{\"notes\":{\"hard\":[" + string.Join(",", Enumerable.Range(0, 15).Select(i => "{\"t\":" + i * 100 + ",\"d\":" + (i % 4) + "}"))
+                    + ",{\"t\":50,\"d\":" + opponent + "}]}}");
+                try
+                {
+                    Assert.Null(ChartLoader.Load(Song(path), "hard", new Random(1), out string error));
+                    Assert.Equal("no difficulty with enough player notes", error);
+                }
+                finally { File.Delete(path); }
             }
-            finally { File.Delete(path); }
         }
 
         [Fact]

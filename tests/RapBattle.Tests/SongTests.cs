@@ -13,7 +13,7 @@ namespace RapBattle.Tests
         static string Songs(params string[] parts) => Path.Combine(new[] { Game.Data, "assets", "songs" }.Concat(parts).ToArray());
 
         // Changes a song setting as the player would, and waits for the rescan.
-        static int Rescan(Action change)
+        internal static int Rescan(Action change)
         {
             Game.NewLevel();
             int mark = Game.Mark();
