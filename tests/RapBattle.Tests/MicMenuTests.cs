@@ -76,14 +76,15 @@ namespace RapBattle.Tests
         public void TheFolderFieldTakesTheExePath()
         {
             Open();
+            int mark = Game.Mark();
             try
             {
                 Host.Type(2, "\"" + Path.Combine(Game.Data, "Funkin.exe") + "\"");
                 Click("Use this folder");
                 Assert.Equal(Game.Data, RapBattlePlugin.FunkinPath.Value);
-                Assert.False(SongLibrary.Ready);                 // the rescan is on its way
             }
             finally { Game.NewLevel(); }
+            Assert.Contains("Found 4 FNF charts with audio in " + Game.Data, Game.Since(mark));   // the folder was scanned again
         }
 
         [Fact]
