@@ -368,7 +368,6 @@ namespace RapBattle
             AudioSource a = gameObject.AddComponent<AudioSource>();
             Configure(a);
             a.clip = clip;
-            clips.Add(clip);
             return a;
         }
 
